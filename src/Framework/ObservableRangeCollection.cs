@@ -1,0 +1,36 @@
+using System;
+using System.Collections.Generic;
+using System.Collections.ObjectModel;
+using System.Collections.Specialized;
+using System.Linq;
+
+namespace MeltaRo
+{
+    public class ObservableRangeCollection<T> : ObservableCollection<T>
+    {
+        protected List<T> Items => (List<T>)base.Items;
+
+        public void InsertRange(int index, List<T> items)
+        {
+            Items.InsertRange(index, items);
+            OnCollectionChanged(new NotifyCollectionChangedEventArgs(NotifyCollectionChangedAction.Add, items, index));
+        }
+
+        public void RemoveRange(int index, List<T> items)
+        {
+            Items.RemoveRange(index, items.Count);
+            OnCollectionChanged(new NotifyCollectionChangedEventArgs(NotifyCollectionChangedAction.Remove, items, index));
+        }
+
+        public virtual void AddRange(IEnumerable<T> items)
+        {
+            var itemsList = items.ToList();
+            if (itemsList.Count == 0) return;
+
+            CheckReentrancy();
+            int index = Count;
+            Items.InsertRange(index, itemsList);
+            OnCollectionChanged(new NotifyCollectionChangedEventArgs(NotifyCollectionChangedAction.Add, itemsList, index));
+        }
+    }
+}
