@@ -63,7 +63,7 @@ namespace SubTotal
                 Settings.ReviewPromptShown = true;
                 ShowRatePrompt();
             }
-            else if (Settings.StartupCount == 9 && Settings.SyncMode == SyncModes.None)
+            else if (Settings.StartupCount == 9 && Settings.SyncMode == SyncMode.Disabled)
             {
                 new MaterialAlertDialogBuilder(activity)
                     .SetTitle(Resource.String.ImportantAnnouncement)

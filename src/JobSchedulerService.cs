@@ -33,7 +33,7 @@ namespace SubTotal
         {
             Settings.LastBackgroundTaskExecution = DateTimeOffset.Now;
 
-            await SyncManager.Sync(false);
+            await SyncManager.Sync(false, null);
 
             this.JobFinished(param, false);
         }

@@ -1,5 +1,4 @@
 using Android.App;
-using DatabaseModel;
 using Google.Android.Material.Snackbar;
 using GuerrillaNtp;
 using Microsoft.Graph;
@@ -26,14 +25,14 @@ namespace SubTotal
 
         static string[] Scopes = { "Files.ReadWrite.AppFolder" };
 
-        static string FileName = $"data_v{DatabaseHelper.Version}.st";
+        static string FileName = $"data_v{SyncManager.Version}.st";
 
 
         static string BackupFileName
         {
             get
             {
-                return $"backup_{DateTime.Today:yyyy-MM-dd}_v{DatabaseHelper.Version}.st";
+                return $"backup_{DateTime.Today:yyyy-MM-dd}_v{SyncManager.Version}.st";
             }
         }
 

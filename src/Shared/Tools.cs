@@ -184,6 +184,7 @@ namespace MeltaRo
 
 		public const string SYNC_USER_CANCEL_CODE = "UserCancel";
 		public const string SYNC_NO_UI_CODE = "no ui for auth";
+		public const string MIMETYPE_APPLICATION_OCTET = "application/octet-stream";
 
 		public static string AppVersion => AppInfo.VersionString;
 		public static bool IsDebug => false;
@@ -281,7 +282,7 @@ namespace MeltaRo
 			return dt.ToString(pattern);
 		}
 
-		public static IEnumerable<TSource> DistinctBy<TSource, TKey>(this IEnumerable<TSource> source, Func<TSource, TKey> keySelector)
+		public static IEnumerable<TSource> DistinctBy<TSource, TKey>(IEnumerable<TSource> source, Func<TSource, TKey> keySelector)
 		{
 			var seenKeys = new HashSet<TKey>();
 			foreach (var element in source)

@@ -8,7 +8,7 @@ namespace SubTotal
     [IntentFilter(new[] { Intent.ActionView },
                 Categories = new[] { Intent.CategoryBrowsable, Intent.CategoryDefault },
                 DataHost = "auth",
-                DataScheme = "msalyour-client-id")]
+                DataScheme = "msal00000000-0000-0000-0000-000000000000")]
     public class MsalActivity : BrowserTabActivity
     {
     }

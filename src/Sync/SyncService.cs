@@ -5,14 +5,6 @@ using Android.Net;
 using AndroidX.Core.Content;
 using Microsoft.AppCenter.Analytics;
 using MeltaRo;
-using MeltaRo.Model;
-using MeltaRo.Platform;
-using MeltaRo.Sync;
-using MeltaRo.Sync.Domain;
-using SubTotal.Sync;
-using SubTotal.Sync.CloudProvider;
-using static MeltaRo.Forms.UserInteraction;
-using Util = MeltaRo.Util;
 
 namespace SubTotal
 {

@@ -3,10 +3,9 @@ using Android.Views;
 using Android.Widget;
 using AndroidX.Fragment.App;
 using System;
-using SubTotal.Resources;
+using System.Threading.Tasks;
 using static AndroidX.RecyclerView.Widget.RecyclerView;
 using System.Collections.Specialized;
-using SubTotal.Presenters;
 using MeltaRo;
 using AndroidX.Activity.Result;
 using AndroidX.Activity.Result.Contract;
@@ -62,37 +61,40 @@ namespace SubTotal
                 ((AndroidX.AppCompat.View.Menu.MenuBuilder)popupMenu.Menu).SetOptionalIconsVisible(true);
                 Helper.AddPdfFlyout(popupMenu.Menu.FindItem(Resource.Id.overflowPdf).SubMenu);
                 Helper.AddMarkAsFlyout(popupMenu.Menu.FindItem(Resource.Id.overflowMarkAs).SubMenu, invoice);
-                popupMenu.MenuItemClick += async (se, ev) =>
-                {
-                    if (ev.Item.ItemId == Resource.Id.overflowDuplicate)
-                    {
-                        DatabaseHelper.AddUpdateInvoice(invoice.CreateDuplicate());
-                    }
-                    else if (ev.Item.ItemId == Resource.Id.overflowDelete)
-                    {
-                        DatabaseHelper.TryDeleteInvoice(invoice, null);
-                    }
-                    else if (ev.Item.GroupId == 0)
-                    {
-                        if (ev.Item.ItemId == 1)
-                        {
-                            await PdfGenerator.ViewPdfAsync(invoice);
-                        }
-                        else if (ev.Item.ItemId == 2)
-                        {
-                            await PdfGenerator.ExportPdfAsync(invoice, createFileLauncher);
-                        }
-                        else if (ev.Item.ItemId == 3)
-                        {
-                            await PdfGenerator.ShareAsync(invoice);
-                        }
-                    }
-                    else if (ev.Item.GroupId == 1)
-                    {
-                        invoice.MarkAs((InvoiceState)ev.Item.ItemId);
-                    }
-                };
+                popupMenu.MenuItemClick += async (se, ev) => await OnInvoiceMenuItemClick(ev.Item, invoice, createFileLauncher);
                 popupMenu.Show();
+            }
+        }
+
+        // The invoice actions of invoice_overflow, shared with InvoiceActivity's menu
+        public static async Task OnInvoiceMenuItemClick(IMenuItem item, Invoice invoice, ActivityResultLauncher createFileLauncher, Action deleted = null)
+        {
+            if (item.ItemId == Resource.Id.overflowDuplicate)
+            {
+                DatabaseHelper.AddUpdateInvoice(invoice.CreateDuplicate());
+            }
+            else if (item.ItemId == Resource.Id.overflowDelete)
+            {
+                DatabaseHelper.TryDeleteInvoice(invoice, deleted);
+            }
+            else if (item.GroupId == 0)
+            {
+                if (item.ItemId == 1)
+                {
+                    await PdfGenerator.ViewPdfAsync(invoice);
+                }
+                else if (item.ItemId == 2)
+                {
+                    await PdfGenerator.ExportPdfAsync(invoice, createFileLauncher);
+                }
+                else if (item.ItemId == 3)
+                {
+                    await PdfGenerator.ShareAsync(invoice);
+                }
+            }
+            else if (item.GroupId == 1)
+            {
+                invoice.MarkAs((InvoiceState)item.ItemId);
             }
         }
 
@@ -126,7 +128,7 @@ namespace SubTotal
             }
         }
 
-        private async void OnCreateFileResult(AndroidX.Activity.Result.ActivityResult result)
+        internal static async void OnCreateFileResult(AndroidX.Activity.Result.ActivityResult result)
         {
             int resultCode = result.ResultCode;
             Intent data = result.Data;

@@ -11,6 +11,7 @@ using Google.Android.Material.AppBar;
 using Google.Android.Material.TextField;
 using MeltaRo;
 using System;
+using Environment = System.Environment;
 using System.Linq;
 
 namespace SubTotal {
@@ -98,7 +99,7 @@ namespace SubTotal {
 
 
         async void LoadIapInfo() {
-            var allSkuDetails = await GoogleBillingHelper.Instance.LoadIaps(BillingClient.SkuType.Inapp, DurableSku);
+            var allSkuDetails = await GoogleBillingHelper.Instance.LoadIaps(BillingClient.SkuType.Inapp, new[] { DurableSku });
             durableSkuDetails = allSkuDetails.FirstOrDefault(x => x.Sku == DurableSku);
 
             if (durableSkuDetails == null && GumroadHelper.IsGumroad) {

@@ -4,7 +4,7 @@ using Newtonsoft.Json;
 using System;
 using System.Net.Http;
 using System.Threading.Tasks;
-using Android.Content;
+using ISharedPreferences = Android.Content.ISharedPreferences;
 using Android.Widget;
 using System.Collections.Generic;
 

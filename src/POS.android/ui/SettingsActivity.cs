@@ -23,7 +23,6 @@ using AndroidX.Fragment.App;
 using AndroidX.Preference;
 using static Google.Android.Material.AppBar.AppBarLayout;
 using Google.Android.Material.AppBar;
-using static MeltaRo.BaseActivity;
 using Android.Content.PM;
 using Microsoft.Identity.Client;
 using MeltaRo;

@@ -121,7 +121,7 @@ namespace SubTotal
                     if (dbVersion > DB_MIGRATION_VERSION)
                     {
                         string msg = $"Database is not compatible (new DB: v{dbVersion}, app: v{DB_MIGRATION_VERSION}). Please update the app.";
-                        throw SQLiteException.New(SQLite3.Result.Schema, msg);
+                        throw SQLiteException.New(SQLite3.Result.SchemaChngd, msg);
                     }
                     if (dbVersion < DB_MIGRATION_VERSION)
                     {

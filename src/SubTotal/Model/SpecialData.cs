@@ -53,7 +53,7 @@ namespace SubTotal
         // Fix C# shortcomings
         public static Dictionary<string, string> Currencies = System.Globalization.CultureInfo.GetCultures(System.Globalization.CultureTypes.AllCultures)
             .Where(x => x.LCID != System.Globalization.CultureInfo.InvariantCulture.LCID && !x.IsNeutralCulture)
-            .Select(x => new { ISOCurrencySymbol = new System.Globalization.RegionInfo(x.LCID).ISOCurrencySymbol, CurrencySymbol = x.NumberFormat.CurrencySymbol })
+            .Select(x => new { ISOCurrencySymbol = new System.Globalization.RegionInfo(x.Name).ISOCurrencySymbol, CurrencySymbol = x.NumberFormat.CurrencySymbol })
             .DistinctBy(x => x.ISOCurrencySymbol)
             .ToDictionary(x => x.ISOCurrencySymbol, y => y.CurrencySymbol);
 

@@ -14,7 +14,6 @@ using System.Diagnostics;
 using Microsoft.Graph;
 using System.Net.Mail;
 using Java.Util;
-using SubTotal.Source;
 using Google.Android.Material.Internal;
 using Xamarin.Essentials;
 using System.Security.Policy;

@@ -3,7 +3,6 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using AndroidX.Fragment.App;
-using SubTotal.DownloadUploadHelpers;
 using Xamarin.Essentials;
 using MeltaRo;
 using AndroidX.AppCompat.App;

@@ -9,7 +9,6 @@ using Google.Apis.Auth.OAuth2;
 using Google.Apis.Services;
 using Google.Apis.Drive.v3;
 using Google.Apis.Util.Store;
-using Client_class.Droid;
 using Android.App;
 using Android.Content;
 using Android.Runtime;
@@ -17,11 +16,9 @@ using Android.Content.PM;
 using Xamarin.Essentials;
 using Google.Apis.Auth.OAuth2.Requests;
 using Android.Accounts;
-using Developer;
 using Android;
 using Android.OS;
 using Java.Net;
-using ColorPickerDlg;
 using AndroidX.AppCompat.App;
 using MeltaRo;
 using AndroidX.Core.View;
@@ -40,10 +37,10 @@ using System.Globalization;
 
 namespace SubTotal {
     public static class GoogleDriveHelper {
-        public const string ClientId = "YOUR_GOOGLE_CLIENT_ID";
+        public const string ClientId = "your-client-id";
         public const string ClientSecret = null;
-        private static string FileName = $"data_v{Database.CurrentSchemaVersion}.st";
-        private static string BackupFileName => $"backup_{DateTime.Today:yyyy-MM-dd}_v{Database.CurrentSchemaVersion}.st";
+        private static string FileName = $"data_v{SyncManager.Version}.st";
+        private static string BackupFileName => $"backup_{DateTime.Today:yyyy-MM-dd}_v{SyncManager.Version}.st";
         private const string ModifiedDateCustomProperty = "myModifiedDate";
         private const string ModifieDateTimeFormat = "o";
 

@@ -68,7 +68,7 @@ namespace SubTotal
 			};
 
 			// Setup the import button.
-			pickFileLauncher = RegisterForActivityResult(new StartActivityForResult(), new ActivityResultCallback(async result => {
+			pickFileLauncher = RegisterForActivityResult(new ActivityResultContracts.StartActivityForResult(), new ActivityResultCallback(async result => {
 				// If the result isn't good
 				if ((int)result.ResultCode != (int)Result.Ok)
 					return;
@@ -107,7 +107,7 @@ namespace SubTotal
 			};
 
 			// Setup the export button.
-			createFileLauncher = RegisterForActivityResult(new StartActivityForResult(), new ActivityResultCallback(async result => {
+			createFileLauncher = RegisterForActivityResult(new ActivityResultContracts.StartActivityForResult(), new ActivityResultCallback(async result => {
 				// If the result isn't good
 				if ((int)result.ResultCode != (int)Result.Ok)
 					return;
@@ -123,7 +123,7 @@ namespace SubTotal
 					Tools.LogException(ex);
 				}
 			}));
-			shareFileLauncher = RegisterForActivityResult(new StartActivityForResult(), new ActivityResultCallback(result =>
+			shareFileLauncher = RegisterForActivityResult(new ActivityResultContracts.StartActivityForResult(), new ActivityResultCallback(result =>
 			{
 				// If the result isn't good
 				if ((int)result.ResultCode != (int)Result.Ok)

@@ -210,7 +210,7 @@ namespace SubTotal
 #if __ANDROID__
                 else if (ex is SQLiteException sqlex && sqlex.Result == SQLite3.Result.SchemaChngd)
                 {
-                    SyncManager.ShowSyncErrorPopup(feedbackHost, sqlex.Message, keepSyncSettings: true);
+                    SyncManager.ShowSyncErrorPopup(feedbackHost, sqlex.Message, sendToUpdatePage: true);
                     return SyncResult.Failed;
                 }
 #endif

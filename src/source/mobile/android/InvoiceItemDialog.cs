@@ -58,7 +58,7 @@ namespace SubTotal
 			amountInput.Text = invoiceItem.Quantity.ToString("0.####", Tools.CurrentCulture);
 			amountInput.TextChanged += delegate (object s, TextChangedEventArgs e)
 			{
-				if (Helper.TryParse(e.Text.ToString(), negative: false, out decimal result))
+				if (Helper.TryParse(e.Text.ToString(), allowNegative: false, out decimal result))
 				{
 					invoiceItem.Quantity = result;
 					OnItemChanged();
@@ -75,7 +75,7 @@ namespace SubTotal
 			unitPriceInput.Text = invoiceItem.UnitPrice.ToString("0.00##", Tools.CurrentCulture);
 			unitPriceInput.TextChanged += delegate (object s, TextChangedEventArgs e)
 			{
-				if (Helper.TryParse(e.Text.ToString(), negative: true, out decimal result))
+				if (Helper.TryParse(e.Text.ToString(), allowNegative: true, out decimal result))
 				{
 					invoiceItem.UnitPrice = result;
 					OnItemChanged();
@@ -91,7 +91,7 @@ namespace SubTotal
 			taxInput.Text = invoiceItem.TaxPercent.ToString("0.####", Tools.CurrentCulture);
 			taxInput.TextChanged += delegate (object s, TextChangedEventArgs e)
 			{
-				if (Helper.TryParse(e.Text.ToString(), negative: false, out decimal result))
+				if (Helper.TryParse(e.Text.ToString(), allowNegative: false, out decimal result))
 				{
 					invoiceItem.TaxPercent = result;
 					OnItemChanged();

@@ -1,0 +1,9 @@
+using System;
+
+namespace MeltaRo
+{
+    public class PurchasesUpdatedEventArgs : EventArgs
+    {
+        public bool IsBought { get; set; }
+    }
+}

@@ -1,0 +1,11 @@
+namespace SubTotal
+{
+    public enum InvoiceState
+    {
+        Draft,
+        Sent,
+        Paid,
+        Due,
+        Uncollectible
+    }
+}

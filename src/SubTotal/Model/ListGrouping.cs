@@ -1,0 +1,12 @@
+namespace SubTotal
+{
+    public enum ListGrouping
+    {
+        NoGrouping = 0,
+        ByWeek,
+        ByMonth,
+        ByYear,
+        ByClient,
+        ByInvoiceStatus
+    }
+}

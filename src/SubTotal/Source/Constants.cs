@@ -1,0 +1,7 @@
+namespace SubTotal
+{
+    public static class Constants
+    {
+        public const string DATABASE_FILENAME = "SubTotal.st";
+    }
+}

@@ -1,0 +1,12 @@
+namespace Client_class
+{
+    public static class InstallationFiles
+    {
+        public const string GoogleIdSuffix = ".apps.googleusercontent.com";
+    }
+
+    public static class Strings
+    {
+        public const string App_Name = "SubTotal";
+    }
+}

@@ -1,0 +1,7 @@
+namespace SubTotal
+{
+    public interface IItemTouchHelperAdapter
+    {
+        void OnItemMove(int fromPosition, int toPosition);
+    }
+}

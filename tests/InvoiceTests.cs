@@ -1,0 +1,50 @@
+using Xunit;
+
+namespace SubTotal.Tests
+{
+    public class InvoiceTests
+    {
+        [Fact]
+        public void StartShowsTheEmptyInvoiceList()
+        {
+            using var phone = new Phone();
+            string screen = phone.Run("screen");
+            Assert.Contains("== MainActivity", screen);
+            Assert.Contains("recyclerInvoices: 0 rows", screen);
+            Assert.Contains("No invoices yet", screen);
+        }
+
+        [Fact]
+        public void CreateInvoiceListsItWithItsTotal()
+        {
+            using var phone = new Phone();
+            phone.Run("tap btnAdd", "pick currency 43", "date due_date 2027-01-15");
+            string screen = phone.AddInvoice("Acme Corp", "Design work;10;50;20", "Hosting;2;15");
+            Assert.Contains("recyclerInvoices: 1 rows", screen);
+            Assert.Contains("buyer_name: \"Acme Corp\"  grand_total: \"€636.00\"", screen);
+
+            screen = phone.Run("tap recyclerInvoices 0");
+            Assert.Contains("due_date: [pick] \"1/15/2027\"", screen);
+            Assert.Contains("currency: [pick] \"EUR\"", screen);
+            Assert.Contains("title: \"Tax (20%)\"  value: \"€106.00\"", screen);
+        }
+
+        [Fact]
+        public void EditInvoiceUpdatesTotalsAndRejectsABadQuantity()
+        {
+            using var phone = new Phone();
+            phone.AddInvoice("Acme Corp", "Design work;10;50;20", "Hosting;2;15");
+
+            string screen = phone.Run("tap recyclerInvoices 0", "tap line_items 0", "type amount abc");
+            Assert.Contains("amount: [edit] \"abc\" error=\"Invalid value\"", screen);
+            Assert.Contains("amount_unit_price: \"10 × $50.00\"", screen);
+
+            screen = phone.Run("type amount 4", "dialog positive", "tap line_items 1", "dialog negative");
+            Assert.Contains("line_items: 1 rows", screen);
+            Assert.Contains("title: \"Total\"  value: \"$240.00\"", screen);
+
+            screen = phone.Run("back");
+            Assert.Contains("grand_total: \"$240.00\"", screen);
+        }
+    }
+}
