@@ -11,12 +11,14 @@ namespace SubTotal.Tests
     // Boots the app on the stand-in device in a device folder, as the README's start does, and drives it by its commands.
     public sealed class Phone : IDisposable
     {
+        // Read once: a booted device points TMPDIR at its cache folder, so later devices would nest inside it.
+        static readonly string Temp = Path.GetTempPath();
         public readonly string Folder;
         public readonly Device Device;
 
         public Phone(string folder = null)
         {
-            Folder = folder ?? Path.Combine(Path.GetTempPath(), "subtotal-test-" + Guid.NewGuid().ToString("N"));
+            Folder = folder ?? Path.Combine(Temp, "subtotal-test-" + Guid.NewGuid().ToString("N"));
             Device = Device.Boot(Folder, typeof(MainApplication).Assembly);
         }
 

@@ -135,5 +135,6 @@ app.MapGet("/assets/{user}/{id}/{f}", (string user, string id) =>
         ? Results.File(Path.Combine(root, user, "assets", id), "application/octet-stream")
         : Error(404, "NOT_FOUND", "unknown asset"));
 
-Console.WriteLine($"CloudKit stand-in on http://127.0.0.1:{port}, data in {root}");
+// printed once listening, with the port given (0 = a free one)
+app.Lifetime.ApplicationStarted.Register(() => Console.WriteLine($"CloudKit stand-in on {app.Urls.First()}, data in {root}"));
 app.Run();

@@ -57,7 +57,7 @@ namespace SubTotal
 				{
 					return Settings.ListGrouping switch
 					{
-						ListGrouping.ByWeek		=> $"{Tools.ToShortDateStringFixed(date.AddDays(-6))} - {Tools.ToShortDateStringFixed(date)}",
+						ListGrouping.ByWeek		=> $"{Tools.ToShortDateStringFixed(date)} - {Tools.ToShortDateStringFixed(date.AddDays(6))}",
 						ListGrouping.ByMonth	=> $"{Tools.CurrentCulture.DateTimeFormat.GetMonthName(date.Month)} {date.Year}",
 						ListGrouping.ByYear		=> $"{date.Year}",
 						_						=> "",

@@ -133,7 +133,7 @@ namespace SubTotal
                         var oldCompaniesToMigrate = App.MyCompanies.Where(x => newCompanies.All(y => x.ID != y.ID)).ToList();
 
                         var newInvoices = newDb.Table<Invoice>().ToList();
-                        var oldInvoicesToMigrate = Db.Table<Invoice>().ToList().Where(x => newInvoices.All(y => x.InvoiceNo != y.InvoiceNo || x.CompanyId != y.CompanyId)).ToList();
+                        var oldInvoicesToMigrate = Db.Table<Invoice>().ToList().Where(x => newInvoices.All(y => x.InvoiceNo != y.InvoiceNo || x.CompanyId != y.CompanyId)).Select(x => { x.Items.AddRange(Db.Table<InvoiceItem>().Where(y => y.InvoiceId == x.InvoiceId)); return x; }).ToList();
 
                         newDb.RunInTransaction(() =>
                         {

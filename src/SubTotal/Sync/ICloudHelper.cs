@@ -230,7 +230,7 @@ namespace SubTotal
 
         private static async Task SignIn(SyncFeedbackHost feedbackHost, string redirectUrl)
         {
-            SecureStorage.Remove(TokenKey);
+            await ClearCachedAuthTokenAsync();
             Settings.CloudUser = null;
 
             if (feedbackHost.UI == null)
@@ -242,7 +242,7 @@ namespace SubTotal
             {
                 Uri res = await UnifiedAuth.AuthenticateAsync(new Uri(redirectUrl), CallbackUrl);
                 string token = new WebAuthenticatorResult(res).Get("ckWebAuthToken") ?? throw new Exception("No ckWebAuthToken in " + res);
-                await SecureStorage.SetAsync(TokenKey, Uri.UnescapeDataString(token));
+                await SecureStorage.SetAsync(TokenKey, token);
             }
             catch (TaskCanceledException)
             {

@@ -276,7 +276,7 @@ namespace SubTotal
 
 
             // Header
-            var layoutResultInvoice = new PdfTextElement("ANGEBOT", headingFont, accentColorBrush).Draw(page, new PointF(0, 20));
+            var layoutResultInvoice = new PdfTextElement(App.GetLocalizedString("Invoice").ToUpper(), headingFont, accentColorBrush).Draw(page, new PointF(0, 20));
             layoutResultInvoice = InsertLogo(page, layoutResultInvoice);
 
             // buyer and invoice information
@@ -288,10 +288,10 @@ namespace SubTotal
 
             // invoice information
             var row1 = pdfGrid.Rows.Add();
-            row1.Cells[0].Value = "Angebotsnummer:";
+            row1.Cells[0].Value = App.GetLocalizedString("InvoiceNo") + ":";
             row1.Cells[1].Value = invoice.InvoiceNo;
             var row2 = pdfGrid.Rows.Add();
-            row2.Cells[0].Value = "Angebotsdatum:";
+            row2.Cells[0].Value = App.GetLocalizedString("InvoiceDate") + ":";
             row2.Cells[1].Value = invoice.InvoiceDateString;
             if (invoice.DueDate != null)
             {

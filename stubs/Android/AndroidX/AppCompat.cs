@@ -19,7 +19,6 @@ namespace AndroidX.AppCompat.App
         internal string Message;
         internal Android.Views.View CustomView;
         internal string[] Items;
-        internal int Icon;
         internal IListAdapter Adapter;
         internal int CheckedItem = -2;
         internal EventHandler<DialogClickEventArgs> ItemHandler;
@@ -31,7 +30,7 @@ namespace AndroidX.AppCompat.App
 
         protected internal AlertDialog(Context context) : base(context) { }
 
-        public void SetIcon(int iconId) => Icon = iconId;
+        public void SetIcon(int iconId) { }
 
         public void SetButton(int whichButton, string text, EventHandler<DialogClickEventArgs> handler)
         {
@@ -119,8 +118,8 @@ namespace AndroidX.AppCompat.App
                         s.Row(i, rows[i], mark);
                     }
                 }
-                s.Line("buttons: " + string.Join("  ", Enumerable.Range(0, 3).Where(b => buttons[b] != null && buttons[b].Visibility == ViewStates.Visible)
-                    .Select(b => "[" + names[b] + ": " + buttons[b].Text + "]" + (buttons[b].Enabled ? "" : " (disabled)"))));
+                var shown = Enumerable.Range(0, 3).Where(b => buttons[b] != null && buttons[b].Visibility == ViewStates.Visible).ToList();
+                s.Line(shown.Count == 0 ? null : "buttons: " + string.Join("  ", shown.Select(b => "[" + names[b] + ": " + buttons[b].Text + "]" + (buttons[b].Enabled ? "" : " (disabled)"))));
             });
         }
 
@@ -165,7 +164,7 @@ namespace AndroidX.AppCompat.App
             public Builder SetMessage(int messageId) => SetMessage(Text(messageId));
             public Builder SetMessage(string message) => Step(d => d.Message = message);
             public Builder SetView(Android.Views.View view) => Step(d => d.CustomView = view);
-            public Builder SetIcon(int iconId) => Step(d => d.Icon = iconId);
+            public Builder SetIcon(int iconId) => this;
             public Builder SetCancelable(bool cancelable) => Step(d => d.SetCancelable(cancelable));
             public Builder SetPositiveButton(int textId, EventHandler<DialogClickEventArgs> handler) => SetPositiveButton(Text(textId), handler);
             public Builder SetPositiveButton(string text, EventHandler<DialogClickEventArgs> handler) => Step(d => d.SetButton(-1, text, handler));
@@ -173,6 +172,7 @@ namespace AndroidX.AppCompat.App
             public Builder SetNegativeButton(string text, EventHandler<DialogClickEventArgs> handler) => Step(d => d.SetButton(-2, text, handler));
             public Builder SetNeutralButton(int textId, EventHandler<DialogClickEventArgs> handler) => SetNeutralButton(Text(textId), handler);
             public Builder SetNeutralButton(string text, EventHandler<DialogClickEventArgs> handler) => Step(d => d.SetButton(-3, text, handler));
+            public Builder SetItems(string[] items, EventHandler<DialogClickEventArgs> handler) => Step(d => { d.Items = items; d.ItemHandler = handler; });
             public Builder SetAdapter(IListAdapter adapter, EventHandler<DialogClickEventArgs> handler) => Step(d => { d.Adapter = adapter; d.ItemHandler = handler; });
 
             public Builder SetSingleChoiceItems(string[] items, int checkedItem, EventHandler<DialogClickEventArgs> handler)
@@ -246,10 +246,14 @@ namespace AndroidX.AppCompat.Widget
             new MenuInflater(Context).Inflate(resId, Menu);
             for (int i = 0; i < menu.Size(); i++)
             {
-                var view = menu.GetItem(i).ActionView;
-                if (view != null && view.Parent == null)
+                var item = menu.GetItem(i);
+                if (item.ActionView != null && item.ActionView.Parent == null)
                 {
-                    AddView(view);
+                    if (item.ActionView is SearchView search)
+                    {
+                        search.Item = item;
+                    }
+                    AddView(item.ActionView);
                 }
             }
         }
@@ -345,6 +349,7 @@ namespace AndroidX.AppCompat.Widget
     {
         string query = "";
         bool iconified = true;
+        internal IMenuItem Item;
 
         public SearchView(Context context) : base(context) { }
         public SearchView(Context context, IAttributeSet attrs) : base(context, attrs) { }
@@ -360,6 +365,13 @@ namespace AndroidX.AppCompat.Widget
                 query = text;
                 QueryTextChange?.Invoke(this, new QueryTextChangeEventArgs(true, text));
             }
+        }
+
+        // As the action view of a toolbar item it is shown only while that item is visible.
+        public override ViewStates Visibility
+        {
+            get => Item != null && !Item.IsVisible ? ViewStates.Gone : base.Visibility;
+            set => base.Visibility = value;
         }
 
         internal override bool HasClick => true;

@@ -108,8 +108,8 @@ namespace AndroidX.CardView.Widget
         public void SetCardBackgroundColor(int color) => CardBackgroundColor = ColorStateList.ValueOf(new Color(color));
         public void SetCardBackgroundColor(ColorStateList color) => CardBackgroundColor = color;
 
-        // A card without content shows its colour (a colour swatch).
-        internal override string DescribeSelf() => ChildCount == 0 && CardBackgroundColor != null ? Label("#" + ((int)CardBackgroundColor.DefaultColor).ToString("X8")) : base.DescribeSelf();
+        // A card without content (a colour swatch) or with an id (a status badge) shows its colour.
+        internal override string DescribeSelf() => (ChildCount == 0 || Id != NoId) && CardBackgroundColor != null ? Label("#" + ((int)CardBackgroundColor.DefaultColor).ToString("X8")) : base.DescribeSelf();
     }
 }
 

@@ -26,7 +26,7 @@ namespace AndroidX.Preference
 
         public static ISharedPreferences GetDefaultSharedPreferences(Context context) => context.GetSharedPreferences(context.PackageName + "_preferences", FileCreationMode.Private);
 
-        // preference xml: PreferenceScreen, PreferenceCategory, Preference, ListPreference (or an app class by its full name).
+        // preference xml: PreferenceScreen, Preference, ListPreference (or an app class by its full name).
         internal Preference Inflate(XElement e, PreferenceGroup into)
         {
             var name = e.Name.LocalName.Replace("androidx.preference.", "");
@@ -51,8 +51,6 @@ namespace AndroidX.Preference
         internal string DefaultValue;
         string summary;
         ISummaryProvider summaryProvider;
-
-        public Preference(Context context) : this(context, null) { }
 
         public Preference(Context context, IAttributeSet attrs)
         {

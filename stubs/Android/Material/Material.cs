@@ -150,6 +150,7 @@ namespace Google.Android.Material.Button
 
         public void SetIconResource(int iconResourceId) => Icon = iconResourceId == 0 ? null : Context.Resources.GetDrawable(iconResourceId, Context.Theme);
         public void SetIconTintResource(int iconTintResourceId) => IconTint = Context.Resources.GetColorStateList(iconTintResourceId, Context.Theme);
+        internal override string DescribeSelf() => Icon is BitmapDrawable b && b.Bitmap != null && b.resource == 0 ? Label("[button] [image " + b.Bitmap.Width + "x" + b.Bitmap.Height + "] " + Screen.Q(Text)) : base.DescribeSelf();
     }
 }
 

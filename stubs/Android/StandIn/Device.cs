@@ -21,6 +21,7 @@ namespace StandIn
     public sealed class Device
     {
         public static Device Current { get; private set; }
+        static readonly string HostTemp = Path.GetTempPath(); // restored at Shutdown, so host paths do not nest in device caches
         public List<string> Log { get; } = new List<string>();
         public string Folder { get; }
         public Assembly App { get; }
@@ -115,6 +116,7 @@ namespace StandIn
             Ui.WaitIdle(baseline, 10000);
             Ui.Stop();
             if (Current == this) Current = null;
+            System.Environment.SetEnvironmentVariable("TMPDIR", HostTemp);
         }
 
         // Runs one typed command on the UI thread, waits until the app is idle, returns the printed screen.
@@ -217,6 +219,8 @@ namespace StandIn
                 return;
             }
             var data = target.Data?.ToString();
+            if (data != null && data.StartsWith("market:")) // no store app on the device
+                throw new ActivityNotFoundException("No Activity found to handle " + target);
             if (action == Intent.ActionView && data != null && (data.StartsWith("http://") || data.StartsWith("https://")))
             {
                 OpenBrowser(data, from as Activity);

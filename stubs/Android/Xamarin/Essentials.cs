@@ -99,8 +99,8 @@ namespace Xamarin.Essentials
     {
         public static Task OpenAsync(string uri)
         {
-            var intent = new Intent(Intent.ActionView, global::Android.Net.Uri.Parse(uri)).SetFlags(ActivityFlags.NewTask);
-            MainThread.BeginInvokeOnMainThread(() => Application.Context.StartActivity(intent));
+            // As Essentials: started at once, so a missing app throws ActivityNotFoundException to the caller.
+            Application.Context.StartActivity(new Intent(Intent.ActionView, global::Android.Net.Uri.Parse(uri)).SetFlags(ActivityFlags.NewTask));
             return Task.CompletedTask;
         }
     }

@@ -44,6 +44,8 @@ namespace SubTotal
         {
             string accessToken = await GetAccessToken(retry).ConfigureAwait(false);
 
+            try
+            {
             if (retry || accessToken == null)
             {
                 if (feedbackHost.UI == null)
@@ -91,8 +93,6 @@ namespace SubTotal
                 }
             }
 
-            try
-            {
                 DropboxClientConfig dbconf = new DropboxClientConfig();
                 HttpClientHandler httpClientHandler = new HttpClientHandler()
                 {
