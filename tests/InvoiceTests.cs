@@ -30,7 +30,7 @@ namespace SubTotal.Tests
         }
 
         [Fact]
-        public void EditInvoiceUpdatesTotalsAndRejectsABadQuantity()
+        public void EditInvoiceReordersAndDeletesItemsAndRejectsABadQuantity()
         {
             using var phone = new Phone();
             phone.AddInvoice("Acme Corp", "Design work;10;50;20", "Hosting;2;15");
@@ -39,7 +39,10 @@ namespace SubTotal.Tests
             Assert.Contains("amount: [edit] \"abc\" error=\"Invalid value\"", screen);
             Assert.Contains("amount_unit_price: \"10 × $50.00\"", screen);
 
-            screen = phone.Run("type amount 4", "dialog positive", "tap line_items 1", "dialog negative");
+            screen = phone.Run("type amount 4", "dialog positive", "drag line_items 1 0", "back", "tap recyclerInvoices 0");
+            Assert.Matches("row 0.*Hosting(.|\n)*row 1.*Design work", screen);
+
+            screen = phone.Run("tap line_items 0", "dialog negative");
             Assert.Contains("line_items: 1 rows", screen);
             Assert.Contains("title: \"Total\"  value: \"$240.00\"", screen);
 

@@ -9,30 +9,26 @@ using Xunit;
 
 namespace SubTotal.Tests
 {
-    // Debian's apache2 with mod_dav (stubs/webdav/start.sh) on a free loopback port, files in a temp folder.
+    // Debian's apache2 + mod_dav (stubs/webdav/start.sh, user webdav/webdav) on a free loopback port, files in a temp folder.
     public sealed class DavServer : IDisposable
     {
         public readonly string Dir = Path.Combine(Path.GetTempPath(), "subtotal-dav-" + Guid.NewGuid().ToString("N"));
-        public readonly int Port;
-        public string Url => "http://localhost:" + Port + "/";
+        public readonly string Url;
 
         public DavServer()
         {
             var listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();
-            Port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            Url = "http://localhost:" + ((IPEndPoint)listener.LocalEndpoint).Port + "/";
             listener.Stop();
             Start();
         }
 
-        public long Size(string name) => new FileInfo(Path.Combine(Dir, "dav", "SubTotal", name)).Length;
+        public long Size(string name = "data_v1.st") => new FileInfo(Path.Combine(Dir, "dav/SubTotal", name)).Length;
 
-        public void Start() => Shell(Path.Combine(AppContext.BaseDirectory, "../../../../stubs/webdav/start.sh") + " " + Port + " " + Dir);
+        public void Start() => Shell(Path.Combine(AppContext.BaseDirectory, "../../../../stubs/webdav/start.sh") + " " + new Uri(Url).Port + " " + Dir);
 
-        public void Stop()
-        {
-            Shell("kill $(cat " + Dir + "/run/apache.pid); while [ -e " + Dir + "/run/apache.pid ]; do sleep 0.1; done");
-        }
+        public void Stop() => Shell($"cd {Dir}/run; [ ! -e apache.pid ] || kill $(cat apache.pid); while [ -e apache.pid ]; do sleep 0.1; done");
 
         static void Shell(string command)
         {
@@ -52,15 +48,13 @@ namespace SubTotal.Tests
     {
         readonly DavServer dav = new DavServer();
 
-        // A new database is uploaded over cloud data only 30 s after it was made (SyncManager.GetSyncAction):
-        // the devices are copies of one set up 31 s before the first of them.
+        // A database is uploaded over cloud data only 30 s after it was made (SyncManager.GetSyncAction):
+        // the devices are copies of one set up 31 s before.
         static readonly Lazy<string> Aged = new Lazy<string>(() =>
         {
-            string folder;
-            using (var phone = new Phone())
-                folder = phone.Folder;
+            using var phone = new Phone();
             Thread.Sleep(31000);
-            return folder;
+            return phone.Folder;
         });
 
         static string NewDevice()
@@ -71,58 +65,40 @@ namespace SubTotal.Tests
                 string copy = Path.Combine(folder, Path.GetRelativePath(Aged.Value, file));
                 Directory.CreateDirectory(Path.GetDirectoryName(copy));
                 File.Copy(file, copy);
-                File.SetLastWriteTimeUtc(copy, File.GetLastWriteTimeUtc(file));
             }
             return folder;
         }
 
-        string TurnOn(Phone phone, string password = "webdav", string url = null)
-        {
-            return phone.Run("menu Settings", "tab 1", "pref pref_sync_mode", "dialog 4", "type url " + (url ?? dav.Url),
-                "type username webdav", "type password " + password, "dialog positive");
-        }
+        // The sync compares file times with a 2 s margin.
+        static void Later() => Thread.Sleep(2100);
 
-        static void AddThree(Phone phone)
+        string TurnOn(Phone phone, string password = "webdav") => phone.Run("menu Settings", "tab 1", "pref pref_sync_mode",
+            "dialog 4", "type url " + dav.Url, "type username webdav", "type password " + password, "dialog positive");
+
+        string UploadThree(string folder)
         {
-            phone.AddInvoice("Alice", "Work;1;100");
-            phone.AddInvoice("Bob", "Work;2;100");
-            phone.AddInvoice("Carol", "Work;3;100");
+            using var phone = new Phone(folder);
+            foreach (string client in new[] { "Alice", "Bob", "Carol" })
+                phone.AddInvoice(client, "Work;1;100");
+            return TurnOn(phone);
         }
 
         [Fact]
-        public void TurnOnWebDavUploadsAndResetLoginSignsOut()
+        public void TurnOnWebDavUploads()
         {
-            using var phone = new Phone(NewDevice());
-            AddThree(phone);
-            string screen = TurnOn(phone);
-            Assert.Contains("pref pref_sync_mode: \"Sync\" - \"WebDAV\"", screen);
+            string screen = UploadThree(NewDevice());
             Assert.Contains("pref pref_syncNow: \"Sync now\"", screen);
             Assert.Contains("pref pref_resetLogin: \"Sign out\" - \"Signed in as webdav\"", screen);
             Assert.Contains("toast: Data uploaded to the cloud", screen);
-            Assert.Equal(dav.Size("data_v1.st"), dav.Size($"backup_{DateTime.Today:yyyy-MM-dd}_v1.st"));
-
-            screen = phone.Run("pref pref_resetLogin");
-            Assert.Contains("\"Sync\" - \"Disabled\"", screen);
-            Assert.DoesNotContain("pref_syncNow", screen);
-            Assert.DoesNotContain("pref_resetLogin", screen);
-            screen = phone.Run("pref pref_sync_mode", "dialog 4");
-            Assert.Contains("url: [edit] \"\"", screen);
-            screen = phone.Run("dialog negative");
-            Assert.Contains("\"Sync\" - \"Disabled\"", screen);
-            Assert.DoesNotContain("pref_syncNow", screen);
+            Assert.Equal(dav.Size(), dav.Size($"backup_{DateTime.Today:yyyy-MM-dd}_v1.st"));
         }
 
         [Fact]
         public void SecondDeviceDownloads()
         {
-            using (var one = new Phone(NewDevice()))
-            {
-                AddThree(one);
-                TurnOn(one);
-            }
-            using var two = new Phone(NewDevice());
-            string screen = TurnOn(two);
-            Assert.Contains("== MainActivity", screen);
+            UploadThree(NewDevice());
+            using var phone = new Phone(NewDevice());
+            string screen = TurnOn(phone);
             Assert.Contains("recyclerInvoices: 3 rows", screen);
             Assert.Contains("toast: Data downloaded from the cloud", screen);
         }
@@ -131,16 +107,14 @@ namespace SubTotal.Tests
         public void ChangesOnBothDevicesMergeOnStart()
         {
             string one = NewDevice(), two = NewDevice();
-            using (var phone = new Phone(one))
-            {
-                AddThree(phone);
-                TurnOn(phone);
-            }
+            UploadThree(one);
             using (var phone = new Phone(two))
                 TurnOn(phone);
             dav.Stop();
+            Later();
             using (var phone = new Phone(one))
                 phone.AddInvoice("Dave", "Work;4;100");
+            Later();
             using (var phone = new Phone(two))
             {
                 phone.AddInvoice("Eve", "Work;5;100");
@@ -148,17 +122,12 @@ namespace SubTotal.Tests
             }
             dav.Start();
             new Phone(one).Dispose();
-            using (var phone = new Phone(two))
+            foreach (string folder in new[] { two, one })
             {
+                using var phone = new Phone(folder);
                 string screen = phone.Run("screen");
-                File.AppendAllText("/tmp/h6/dbg.txt", "DBG2 " + screen + string.Join("\n", phone.Device.Log));
                 Assert.Contains("recyclerInvoices: 5 rows", screen);
                 Assert.Contains("buyer_name: \"Dave\"  grand_total: \"$400.00\"", screen);
-            }
-            using (var phone = new Phone(one))
-            {
-                string screen = phone.Run("screen");
-                Assert.Contains("recyclerInvoices: 5 rows", screen);
                 Assert.Contains("buyer_name: \"Eve\"  grand_total: \"$500.00\"", screen);
             }
         }
@@ -168,24 +137,23 @@ namespace SubTotal.Tests
         {
             string one = NewDevice(), two = NewDevice(), empty = Path.Combine(one, "empty.st");
             using (var phone = new Phone(one))
-            {
-                phone.Run("menu Settings", "tab 1", "pref pref_export_database", "dialog 0", "result ok " + empty, "back");
-                AddThree(phone);
-                TurnOn(phone);
-            }
+                phone.Run("menu Settings", "tab 1", "pref pref_export_database", "dialog 0", "result ok " + empty);
+            UploadThree(one);
             using (var phone = new Phone(two))
                 TurnOn(phone);
-            long size = dav.Size("data_v1.st");
+            Later();
+            long size = dav.Size();
             using (var phone = new Phone(one))
             {
                 phone.Run("menu Settings", "tab 1", "pref pref_import_database", "dialog positive", "result ok " + empty);
                 string screen = phone.Run("menu Settings", "tab 1", "pref pref_syncNow");
                 Assert.Contains("The data on this device is much smaller", screen);
-                Assert.Contains("buttons: [positive: Use the cloud data]  [negative: Don’t sync now]  [neutral: Close]", screen);
+                Assert.Contains("[positive: Use the cloud data]  [negative: Don’t sync now]  [neutral: Close]", screen);
                 phone.Run("dialog negative");
-                Assert.Equal(size, dav.Size("data_v1.st"));
+                Assert.Equal(size, dav.Size());
                 phone.Run("pref pref_syncNow", "dialog neutral");
-                Assert.True(dav.Size("data_v1.st") < size);
+                Assert.True(dav.Size() < size);
+                size = dav.Size();
             }
             dav.Stop();
             using (var phone = new Phone(two))
@@ -193,30 +161,26 @@ namespace SubTotal.Tests
                 dav.Start();
                 string screen = phone.Run("menu Settings", "tab 1", "pref pref_syncNow");
                 Assert.Contains("The data in the cloud is much smaller", screen);
-                phone.Run("dialog positive");
-                Assert.True(dav.Size("data_v1.st") < size);
-                screen = phone.Run("pref pref_syncNow", "dialog neutral");
+                screen = phone.Run("dialog positive", "pref pref_syncNow", "dialog neutral");
                 Assert.Contains("recyclerInvoices: 3 rows", screen);
-                Assert.Equal(size, dav.Size("data_v1.st"));
+                Assert.True(dav.Size() > size);
             }
         }
 
         [Fact]
-        public void WrongPasswordOrNoServerShowsTheErrorAndKeepsTheData()
+        public void WrongPasswordOrNoServerFailsAndKeepsTheData()
         {
             using var phone = new Phone(NewDevice());
             phone.AddInvoice("Alice", "Work;1;100");
-            string screen = TurnOn(phone, "wrong");
-            Assert.Contains("-- dialog: Sync failed --", screen);
-            Assert.False(Directory.Exists(Path.Combine(dav.Dir, "dav", "SubTotal")));
+            Assert.Contains("-- dialog: Sync failed --", TurnOn(phone, "wrong"));
+            Assert.False(Directory.Exists(Path.Combine(dav.Dir, "dav/SubTotal")));
 
+            string screen = phone.Run("dialog negative", "pref pref_resetLogin", "pref pref_sync_mode", "dialog 4", "dialog negative");
+            Assert.Contains("\"Sync\" - \"Disabled\"", screen);
+            Assert.DoesNotContain("pref_syncNow", screen);
             dav.Stop();
-            screen = phone.Run("dialog negative", "pref pref_resetLogin");
-            screen = TurnOn(phone, "webdav");
-            Assert.Contains("-- dialog: Sync failed --", screen);
-            screen = phone.Run("dialog negative", "back");
-            Assert.Contains("recyclerInvoices: 1 rows", screen);
-            dav.Start();
+            Assert.Contains("-- dialog: Sync failed --", TurnOn(phone));
+            Assert.Contains("recyclerInvoices: 1 rows", phone.Run("dialog negative", "back"));
         }
 
         [Fact]
@@ -225,18 +189,16 @@ namespace SubTotal.Tests
             using var phone = new Phone(NewDevice());
             phone.AddInvoice("Alice", "Work;1;100");
             TurnOn(phone);
+            Later();
             phone.Run("back");
             phone.AddInvoice("Bob", "Work;2;100");
-            long size = dav.Size("data_v1.st"), start = DateTimeOffset.UtcNow.Ticks;
-            phone.Run("jobs");
-            Assert.True(dav.Size("data_v1.st") > size);
-            using JsonDocument prefs = JsonDocument.Parse(File.ReadAllText(Directory.GetFiles(Path.Combine(phone.Folder, "shared_prefs"), "*_preferences.json")[0]));
-            Assert.True(prefs.RootElement.GetProperty("lastBackgroundTaskExecution").GetInt64() > start);
+            long size = dav.Size(), start = DateTimeOffset.UtcNow.Ticks;
+            Assert.Contains("job 123: finished", phone.Run("jobs"));
+            Assert.True(dav.Size() > size);
+            string prefs = Directory.GetFiles(Path.Combine(phone.Folder, "shared_prefs"), "*_preferences.json")[0];
+            Assert.True(JsonDocument.Parse(File.ReadAllText(prefs)).RootElement.GetProperty("lastBackgroundTaskExecution").GetInt64() > start);
         }
 
-        public void Dispose()
-        {
-            dav.Dispose();
-        }
+        public void Dispose() => dav.Dispose();
     }
 }

@@ -104,7 +104,8 @@ namespace Android.Widget
             if (!Enabled) throw new CommandException((IdName ?? "field") + " is disabled");
             RequestFocus();
             bool enter = text.EndsWith("\\n");
-            Text = enter ? text.Substring(0, text.Length - 2) : text;
+            Error = null; // as Android: typing resets the error unless the change sets it again
+            Text = (enter ? text.Substring(0, text.Length - 2) : text).Replace("\\n", "\n");
             if (enter) RaiseEditorAction(ImeOptions == ImeAction.Unspecified ? ImeAction.Done : ImeOptions);
             return true;
         }

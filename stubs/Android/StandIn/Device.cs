@@ -170,6 +170,12 @@ namespace StandIn
                         Step(() => { if (!Need(p[0]).DoPick(Int(p.Last()))) throw new CommandException(p[0] + " has no item " + p.Last()); });
                         break;
                     }
+                case "drag":
+                    {
+                        var p = rest.Split(' ');
+                        Step(() => { if (!(Need(p[0]) is AndroidX.RecyclerView.Widget.RecyclerView list && p.Length == 3 && list.DoDrag(Int(p[1]), Int(p[2])))) throw new CommandException("no list " + p[0] + " with drag"); });
+                        break;
+                    }
                 case "menu": Step(() => Menu(rest)); break;
                 case "dialog":
                     Step(() =>
