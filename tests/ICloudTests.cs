@@ -56,6 +56,8 @@ namespace SubTotal.Tests
                 Assert.Contains("\"Sync\" - \"iCloud\"", screen);
             }
 
+            // the sync rules count cloud times less than 2 s apart as the same
+            System.Threading.Thread.Sleep(2100);
             using (var two = new Phone())
             {
                 // a change on this device too (its own invoice number), then it joins: download, merge, upload
