@@ -94,7 +94,7 @@ namespace SubTotal.Tests
         {
             using var phone = new Phone();
             phone.AddInvoice("Alice", "Design;1;50");
-            Assert.Contains("toolbar: [toolbar] \"PDF\"\ntab_layout: tabs: [0] file_document * | [1] database", phone.Run("menu Settings"));
+            Assert.Contains("toolbar: [toolbar] \"PDF\"  [tap toolbar = navigate up]\ntab_layout: tabs: [0] file_document * | [1] database", phone.Run("menu Settings"));
             Assert.Contains("toolbar: [toolbar] \"Data\"", phone.Run("tab 1"));
 
             string export = Path.Combine(phone.Folder, "export.st"), bad = Path.Combine(phone.Folder, "notes.txt");

@@ -15,6 +15,15 @@ namespace SubTotal.Tests
         }
 
         [Fact]
+        public void UpArrowsOfAboutSettingsAndProScreenReturnToTheList()
+        {
+            using var phone = new Phone();
+            Assert.StartsWith("== MainActivity", phone.Run("menu action_about", "tap app_bar"));
+            Assert.StartsWith("== MainActivity", phone.Run("menu action_settings", "tap toolbar"));
+            Assert.StartsWith("== MainActivity", phone.Run("menu action_pro", "tap app_bar"));
+        }
+
+        [Fact]
         public void CreateInvoiceListsItWithItsTotal()
         {
             using var phone = new Phone();

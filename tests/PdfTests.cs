@@ -49,6 +49,15 @@ namespace SubTotal.Tests
         }
 
         [Fact]
+        public void ViewFromAnEmptyNewInvoiceKeepsNoInvoice()
+        {
+            using var phone = new Phone();
+            string screen = phone.Run("tap btnAdd", "menu PDF", "menu View PDF");
+            Assert.Contains("TOTAL\n\nMy company\n\n$0.00", Text(Sent(screen)));
+            Assert.Contains("recyclerInvoices: 0 rows", phone.Run("back"));
+        }
+
+        [Fact]
         public void SaveFromTheInvoiceScreenWritesThePickedFile()
         {
             using var phone = WithInvoice();

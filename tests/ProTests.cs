@@ -64,23 +64,39 @@ namespace SubTotal.Tests
 
             screen = phone.Run("dialog positive");
             Assert.Contains("== IapActivity", screen);
-            Assert.Contains("app_bar: [toolbar] \"Pro version\"\n", screen);
+            Assert.Contains("app_bar: [toolbar] \"Pro version\"  [tap app_bar = navigate up]", screen);
         }
 
         [Fact]
-        public void TrialOverResetsSyncFontAndLayoutOnStart()
+        public void TrialOverResetsSyncFontAndLayoutBeforeTheStartsSync()
         {
             using var phone = TrialOver("syncMode=4", "pdf_font=Merriweather", "pdf_layout=2");
-            string screen = phone.Run("screen");
-            Assert.Contains("-- dialog: Pro version needed --", screen);
-            // Sync on start may still ask for the WebDAV login, depending on whether it reads the mode before the reset.
-            for (int i = 0; i < 3 && screen.Contains("-- dialog:"); i++)
-                screen = phone.Run("dialog negative");
+            Assert.Contains("-- dialog: Pro version needed --", phone.Run("screen"));
+            // The start's sync finds WebDAV off, so it asks for no login
+            Assert.DoesNotContain("-- dialog:", phone.Run("dialog negative"));
 
-            screen = phone.Run("menu action_settings");
+            string screen = phone.Run("menu action_settings");
             Assert.Contains("settings_pdf_font: [pick] \"Roboto\"", screen);
             Assert.Contains("settings_pdf_layout: [pick] \"Layout 1\"", screen);
             Assert.Contains("pref pref_sync_mode: \"Sync\" - \"Disabled\"", phone.Run("tab 1"));
+        }
+
+        [Fact]
+        public void StoredProIsCheckedAgainstTheStoreOnStart()
+        {
+            // No purchase in the store: the start takes pro away, the next start resets the pro features
+            var phone = TrialOver("proVersion=true", "pdf_layout=2");
+            Assert.DoesNotContain("-- dialog:", phone.Run("screen"));
+            phone = Restart(phone);
+            Assert.Contains("-- dialog: Pro version needed --", phone.Run("screen"));
+            Assert.Contains("settings_pdf_layout: [pick] \"Layout 1\"", phone.Run("dialog negative", "menu action_settings"));
+
+            // The test's own purchase in the store keeps pro
+            BillingClient.AddTestPurchase("pro_version", PurchaseJson, "");
+            phone = Restart(Restart(phone, "proVersion=true", "pdf_layout=2"));
+            Assert.DoesNotContain("-- dialog:", phone.Run("screen"));
+            Assert.Contains("settings_pdf_layout: [pick] \"Layout 3\"", phone.Run("menu action_settings"));
+            phone.Dispose();
         }
 
         [Fact]

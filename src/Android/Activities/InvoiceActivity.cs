@@ -55,7 +55,7 @@ namespace SubTotal
             createFileLauncher = RegisterForActivityResult(new ActivityResultContracts.StartActivityForResult(), new ActivityResultCallback(InvoicesFragment.OnCreateFileResult));
             toolbar.MenuItemClick += async (s, e) =>
             {
-                DatabaseHelper.SaveInvoice(invoice);
+                SaveIfNotEmpty();
                 await InvoicesFragment.OnInvoiceMenuItemClick(e.Item, invoice, createFileLauncher, Finish);
             };
 
@@ -153,12 +153,17 @@ namespace SubTotal
 
         public override void OnBackPressed()
         {
-            // A new invoice is saved once it has a client or an item
+            SaveIfNotEmpty();
+            base.OnBackPressed();
+        }
+
+        // A new invoice is saved once it has a client or an item
+        private void SaveIfNotEmpty()
+        {
             if (invoice.ExistsInDatabase || invoice.Items.Count > 0 || !string.IsNullOrWhiteSpace(invoice.BuyerName))
             {
                 DatabaseHelper.SaveInvoice(invoice);
             }
-            base.OnBackPressed();
         }
 
         protected override void OnDestroy()

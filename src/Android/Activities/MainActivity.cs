@@ -8,6 +8,7 @@ using Android.Views;
 using AndroidX.AppCompat.App;
 using Google.Android.Material.AppBar;
 using Google.Android.Material.Tabs;
+using MeltaRo;
 using Microsoft.Identity.Client;
 using SearchView = AndroidX.AppCompat.Widget.SearchView;
 
@@ -68,11 +69,16 @@ namespace SubTotal
             Helper.CheckNags(this);
             Helper.CheckBlockedBackgroundTask(this);
             SubTotal.JobSchedulerService.ScheduleJob();
-            await IapHelper.ReloadLicense();
+            // Before the first await: the start's sync (OnStart) must find the pro features already reset
             if (!App.IsProVersion)
             {
                 App.TryResetProFeatures();
             }
+            if (Settings.IsProVersion)
+            {
+                GoogleBillingHelper.Instance.CheckVoidedIap(() => Settings.IsProVersion = false);
+            }
+            await IapHelper.ReloadLicense();
         }
 
         public void ShowFragment(AndroidX.Fragment.App.Fragment fragment, bool allowStateLoss)

@@ -2,6 +2,7 @@
 // and answers unpaid: no purchases, and the purchase flow ends without one. Only a test's own BillingClient.AddTestPurchase adds one.
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
 using Android.App;
@@ -115,9 +116,11 @@ namespace Android.BillingClient.Api
         static List<Purchase> Owned => Device.Current.Purchases;
 
         // For tests only: the store now holds this purchase (as if bought on another device). The stand-in never adds one itself.
+        // The phone's store account keeps it for later starts (Device reads <device>/play_purchases).
         public static void AddTestPurchase(string sku, string originalJson, string signature)
         {
             lock (Owned) Owned.Add(new Purchase(sku, originalJson, signature));
+            File.AppendAllLines(Path.Combine(Device.Current.Folder, "play_purchases"), new[] { sku + "\t" + originalJson + "\t" + signature });
         }
 
         public static Builder NewBuilder(Context context) => new Builder();

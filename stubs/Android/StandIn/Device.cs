@@ -57,6 +57,8 @@ namespace StandIn
             foreach (var d in new[] { "files", "cache", "shared_prefs", "external" }) Directory.CreateDirectory(Path.Combine(Folder, d));
             Activate();
             Res = new ResourceTable(app, AppDir);
+            string owned = Path.Combine(Folder, "play_purchases");
+            if (File.Exists(owned)) Purchases.AddRange(File.ReadAllLines(owned).Select(l => l.Split('\t')).Select(p => new Android.BillingClient.Api.Purchase(p[0], p[1], p[2])));
             Ui = new UiThread(Crash);
         }
 
