@@ -2,7 +2,6 @@
 // and answers unpaid: no purchases, and the purchase flow ends without one. Only a test's own BillingClient.AddTestPurchase adds one.
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
 using Android.App;
@@ -113,14 +112,25 @@ namespace Android.BillingClient.Api
         bool connected;
         BillingClient(IPurchasesUpdatedListener listener) { this.listener = listener; }
 
-        static List<Purchase> Owned => Device.Current.Purchases;
+        // The test's own purchases, in memory per device folder only, so a restart of the same folder in the test's process finds them.
+        static readonly Dictionary<string, List<Purchase>> TestPurchases = new Dictionary<string, List<Purchase>>();
+
+        static List<Purchase> Owned
+        {
+            get
+            {
+                lock (TestPurchases)
+                {
+                    if (!TestPurchases.TryGetValue(Device.Current.Folder, out var owned)) TestPurchases[Device.Current.Folder] = owned = new List<Purchase>();
+                    return owned;
+                }
+            }
+        }
 
         // For tests only: the store now holds this purchase (as if bought on another device). The stand-in never adds one itself.
-        // The phone's store account keeps it for later starts (Device reads <device>/play_purchases).
         public static void AddTestPurchase(string sku, string originalJson, string signature)
         {
             lock (Owned) Owned.Add(new Purchase(sku, originalJson, signature));
-            File.AppendAllLines(Path.Combine(Device.Current.Folder, "play_purchases"), new[] { sku + "\t" + originalJson + "\t" + signature });
         }
 
         public static Builder NewBuilder(Context context) => new Builder();

@@ -37,7 +37,6 @@ namespace StandIn
         internal readonly Dictionary<string, SharedPreferences.Store> Preferences = new Dictionary<string, SharedPreferences.Store>();
         internal readonly Android.Content.Res.Resources DefaultResources = new Android.Content.Res.Resources(new Android.Content.Res.Configuration());
         internal Android.Content.PM.PackageInfo Manifest;
-        internal readonly List<Android.BillingClient.Api.Purchase> Purchases = new List<Android.BillingClient.Api.Purchase>();
         readonly List<string> notices = new List<string>();
         External external;
 
@@ -57,8 +56,6 @@ namespace StandIn
             foreach (var d in new[] { "files", "cache", "shared_prefs", "external" }) Directory.CreateDirectory(Path.Combine(Folder, d));
             Activate();
             Res = new ResourceTable(app, AppDir);
-            string owned = Path.Combine(Folder, "play_purchases");
-            if (File.Exists(owned)) Purchases.AddRange(File.ReadAllLines(owned).Select(l => l.Split('\t')).Select(p => new Android.BillingClient.Api.Purchase(p[0], p[1], p[2])));
             Ui = new UiThread(Crash);
         }
 
