@@ -116,6 +116,19 @@ namespace SubTotal.Tests
             Assert.Contains("settings_pdf_list_tax: [pick] \"When needed\"", screen);
         }
 
+        // Layout 2 with a tax heading so long that the totals' title and value columns pass the table's 250 points.
+        [Fact]
+        public void Layout2TotalsFitALongTaxHeading()
+        {
+            using var phone = new Phone();
+            phone.Run("menu action_settings", "pick settings_pdf_layout 1", "type settings_pdf_titles_tax Sales tax and service charge", "back");
+            phone.AddInvoice("Acme Corp", "Design work;10;50;20");
+
+            string screen = phone.Run("long recyclerInvoices 0", "menu PDF", "menu View PDF");
+            Assert.DoesNotContain("toast:", screen);
+            Assert.Contains("SALES TAX AND SERVICE CHARGE (20%)\n\n$100.00", Text(Sent(screen)));
+        }
+
         // Without pro (the trial over, as Settings keeps it), every page's footer carries the watermark and its link;
         // a long invoice breaks onto further pages, each with the footer.
         [Fact]

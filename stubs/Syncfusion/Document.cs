@@ -152,9 +152,11 @@ namespace Syncfusion.Pdf.Parsing
     public class PdfLoadedDocument
     {
         internal readonly XPdfForm Form;
+        private readonly Stream file;
 
         public PdfLoadedDocument(Stream file)
         {
+            this.file = file;
             var bytes = new MemoryStream();
             file.CopyTo(bytes);
             Form = XPdfForm.FromStream(new MemoryStream(bytes.ToArray()));
@@ -162,6 +164,13 @@ namespace Syncfusion.Pdf.Parsing
         }
 
         public List<PdfLoadedPage> Pages { get; }
+
+        // Releases the loaded pages; completely also closes the stream the document was loaded from.
+        public void Close(bool completely)
+        {
+            Form.Dispose();
+            if (completely) file.Dispose();
+        }
     }
 }
 

@@ -667,7 +667,7 @@ namespace SubTotal
             AutoFitColumns(totalsGrid, -1);
             if (invoice.ShowLineTotal) totalsGrid.Columns[2].Width = Math.Max(totalsGrid.Columns[2].Width, pdfGrid.Columns[pdfGrid.Columns.Count - 1].Width);
 
-            totalsGrid.Columns[1].Width = 250 - Math.Max(0, totalsGrid.Columns[0].Width + totalsGrid.Columns[2].Width);
+            totalsGrid.Columns[1].Width = Math.Max(0, 250 - (totalsGrid.Columns[0].Width + totalsGrid.Columns[2].Width));
 
             float totalsWidth = totalsGrid.Columns[0].Width + totalsGrid.Columns[1].Width + totalsGrid.Columns[2].Width;
             layoutResultInvoiceBig = totalsGrid.Draw(layoutResultInvoiceBig.Page, new PointF(layoutResultInvoiceBig.Bounds.Right - totalsWidth - 0.5f, layoutResultInvoiceBig.Bounds.Bottom));
@@ -698,7 +698,9 @@ namespace SubTotal
                 p2.Graphics.DrawPdfTemplate(p.CreateTemplate(), new PointF(0, 0));
             }
 
-            return SaveToMemoryStream(newDocument);
+            var stream = SaveToMemoryStream(newDocument);
+            documentLoaded.Close(true);
+            return stream;
         }
 
         private static void AddFooter2(PdfDocument document, PdfFont font, PdfFont headingFont, PdfSolidBrush accentColorBrush)
@@ -745,7 +747,7 @@ namespace SubTotal
                 var size = font.MeasureString(segment, txtSegmentWidth);
                 float segmentX = logoWidth + logoMargin + txtSegmentWidth * i + (txtSegmentWidth - size.Width) / 2;
 
-                string title = App.GetLocalizedString(i == 1 || segments.Length == 1 ? "PaymentInformation" : "ContactInformation").ToUpper();
+                string title = App.GetLocalizedString(i == 1 || string.IsNullOrWhiteSpace(company.ContactInfo) ? "PaymentInformation" : "ContactInformation").ToUpper();
                 var sizeHeading = headingFont.MeasureString(title);
                 float sizeHeadingY = sizeHeading.Height + 2;
                 bottom.Graphics.DrawString(title, headingFont, accentColorBrush, new PointF(segmentX, bottom.Height - size.Height - sizeHeadingY));
