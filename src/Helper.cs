@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Drawing;
 using System.Globalization;
 using System.Linq;
+using System.Numerics;
 using System.Text.RegularExpressions;
 using Android.Content;
 using Android.Database;
@@ -163,11 +164,11 @@ namespace SubTotal
         {
             foreach (var invoice in DatabaseHelper.AllInvoices.OrderBy(x => x))
             {
-                var match = new Regex(@"\d+").Match(invoice.InvoiceNo);
+                var match = new Regex(@"\d+", RegexOptions.RightToLeft).Match(invoice.InvoiceNo);
                 if (!match.Success) continue;
 
                 var lastNumber = match.Value;
-                var newNo = invoice.InvoiceNo.Replace(lastNumber, (int.Parse(lastNumber) + 1).ToString());
+                var newNo = invoice.InvoiceNo.Remove(match.Index, match.Length).Insert(match.Index, (BigInteger.Parse(lastNumber) + 1).ToString().PadLeft(lastNumber.Length, '0'));
 
                 if (DatabaseHelper.AllInvoices.Any(x => x.InvoiceNo == newNo)) continue;
 

@@ -53,6 +53,11 @@ namespace SubTotal.Tests
             Assert.Contains("btnCompanyLogo: [button] [image 700x350]", phone.Run("tab 1", "tap btnCompanyLogo", "result ok " + png));
             Assert.Contains("btnCompanyLogo: [button] [image 350x700]", phone.Run("tap btnCompanyLogo", "result ok " + jpeg));
             Assert.Contains("btnCompanyLogo: [button] [image 350x700]", phone.Run("tab 0", "tab 1"));
+
+            // A large picture that cannot be decoded keeps the logo.
+            string broken = Path.Combine(Path.GetTempPath(), "subtotal-logo-broken.png");
+            File.WriteAllBytes(broken, File.ReadAllBytes(png)[..200]);
+            Assert.Contains("btnCompanyLogo: [button] [image 350x700]", phone.Run("tap btnCompanyLogo", "result ok " + broken));
             byte[] logo = StoredLogo(phone);
             Assert.Equal("PNG", SixLabors.ImageSharp.Image.DetectFormat(logo).Name);
             Assert.Equal(700, SixLabors.ImageSharp.Image.Identify(logo).Height);

@@ -39,6 +39,27 @@ namespace SubTotal.Tests
         }
 
         [Fact]
+        public void NewInvoiceNumberCountsUpTheLastNumberOfTheNewest()
+        {
+            using var phone = new Phone();
+            phone.Run("tap btnAdd", "type invoice_no 2024-009", "tap client", "type buyer_name Acme Corp", "dialog positive", "back");
+            Assert.Contains("invoice_no: [edit] \"2024-010\"", phone.Run("tap btnAdd"));
+
+            phone.Run("type invoice_no 20261211000001", "tap client", "type buyer_name Acme Corp", "dialog positive", "back");
+            Assert.Contains("invoice_no: [edit] \"20261211000002\"", phone.Run("tap btnAdd"));
+        }
+
+        [Fact]
+        public void PickedClientSuggestionFillsThatClientsAddress()
+        {
+            using var phone = new Phone();
+            phone.AddInvoice("Acme Corp");
+            phone.Run("tap btnAdd", "tap client", "type buyer_name Beta LLC", "type buyer_address 9 Side Rd", "dialog positive", "back");
+            string screen = phone.Run("tap btnAdd", "tap client", "type buyer_name Be", "pick buyer_name 0");
+            Assert.Contains("buyer_address: [edit] \"9 Side Rd\"", screen);
+        }
+
+        [Fact]
         public void EditInvoiceReordersAndDeletesItemsAndRejectsABadQuantity()
         {
             using var phone = new Phone();

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Collections.Specialized;
+using System.ComponentModel;
 using System.Linq;
 
 namespace MeltaRo
@@ -12,13 +13,17 @@ namespace MeltaRo
 
         public void InsertRange(int index, List<T> items)
         {
+            CheckReentrancy();
             Items.InsertRange(index, items);
+            OnCountAndIndexerChanged();
             OnCollectionChanged(new NotifyCollectionChangedEventArgs(NotifyCollectionChangedAction.Add, items, index));
         }
 
         public void RemoveRange(int index, List<T> items)
         {
+            CheckReentrancy();
             Items.RemoveRange(index, items.Count);
+            OnCountAndIndexerChanged();
             OnCollectionChanged(new NotifyCollectionChangedEventArgs(NotifyCollectionChangedAction.Remove, items, index));
         }
 
@@ -30,7 +35,14 @@ namespace MeltaRo
             CheckReentrancy();
             int index = Count;
             Items.InsertRange(index, itemsList);
+            OnCountAndIndexerChanged();
             OnCollectionChanged(new NotifyCollectionChangedEventArgs(NotifyCollectionChangedAction.Add, itemsList, index));
+        }
+
+        private void OnCountAndIndexerChanged()
+        {
+            OnPropertyChanged(new PropertyChangedEventArgs(nameof(Count)));
+            OnPropertyChanged(new PropertyChangedEventArgs("Item[]"));
         }
     }
 }

@@ -132,7 +132,7 @@ namespace MeltaRo
             }
         }
 
-        [Obsolete(_ErrorMessage)] protected new void SetItem(int index, T item) => throw new NotSupportedException(_ErrorMessage);
+        [Obsolete(_ErrorMessage)] protected override void SetItem(int index, T item) => throw new NotSupportedException(_ErrorMessage);
 
         [Obsolete(_ErrorMessage)] public new void Insert(int index, T item) => throw new NotSupportedException(_ErrorMessage);
 

@@ -89,7 +89,7 @@ namespace MeltaRo
 
 		public static long ConvertToTimestamp(DateTime value)
 		{
-			return (long) (value - UnixEpoch).TotalSeconds;
+			return (long) (value.ToUniversalTime() - UnixEpoch).TotalSeconds;
 		}
 
 		public static void LogEvent(string log, Dictionary<string, string> properties = null)
@@ -297,7 +297,7 @@ namespace MeltaRo
 		public static IEnumerable<T1> ExceptBy<T1, T2, R>(this IEnumerable<T1> source, IEnumerable<T2> other, Func<T1, R> keySelector1, Func<T2, R> keySelector2)
 		{
 			var set = new HashSet<R>(other.Select(x => keySelector2(x)));
-			return source.Where(item => set.Add(keySelector1(item)));
+			return source.Where(item => set.Add(keySelector1(item))).ToList();
 		}
 	
 		public static string GetFileName(string name, out string extension)
@@ -801,6 +801,9 @@ namespace MeltaRo
 			} else if (e.Action == NotifyCollectionChangedAction.Remove)
 			{
 				adapter.NotifyItemRangeRemoved(e.OldStartingIndex, e.OldItems.Count);
+			} else if (e.Action == NotifyCollectionChangedAction.Replace)
+			{
+				adapter.NotifyItemRangeChanged(e.NewStartingIndex, e.NewItems.Count);
 			} else if (e.Action == NotifyCollectionChangedAction.Move)
 			{
 				adapter.NotifyItemMoved(e.OldStartingIndex, e.NewStartingIndex);

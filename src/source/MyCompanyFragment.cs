@@ -106,7 +106,7 @@ namespace SubTotal
                 if (selectedImage != null)
                 {
                     changesMade = true;
-                    company.Logo = await CompressAndSaveImage(selectedImage);
+                    company.Logo = await CompressAndSaveImage(selectedImage) ?? company.Logo;
                     UpdateButtonImage();
                 }
             }));
@@ -134,7 +134,7 @@ namespace SubTotal
 
         private static async Task<byte[]> CompressAndSaveImage(Android.Net.Uri uri)
         {
-            var assetFileDescriptor = Application.Context.ContentResolver.OpenAssetFileDescriptor(uri, "r");
+            using var assetFileDescriptor = Application.Context.ContentResolver.OpenAssetFileDescriptor(uri, "r");
             var fileDescriptor = assetFileDescriptor.FileDescriptor;
 
             var options = new BitmapFactory.Options { InJustDecodeBounds = true };
@@ -171,12 +171,12 @@ namespace SubTotal
             options.InJustDecodeBounds = false;
 
             Bitmap bitmapFile = await BitmapFactory.DecodeFileDescriptorAsync(fileDescriptor, null, options);
+            if (bitmapFile == null) return null;
 
             bitmapFile = Bitmap.CreateScaledBitmap(bitmapFile, newWidth, newHeight, true);
 
             using var stream = new MemoryStream();
             await bitmapFile.CompressAsync(Bitmap.CompressFormat.Png, 60, stream);
-            assetFileDescriptor.Dispose();
 
             return stream.ToArray();
         }

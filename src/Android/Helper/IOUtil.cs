@@ -25,7 +25,7 @@ namespace MeltaRo {
                 try {
                     var proj = new[] { MediaStore.MediaColumns.DisplayName };
                     cursor = AndroidApplication.Context.ContentResolver.Query(contentUri, proj, null, null, null);
-                    if (cursor.MoveToFirst()) {
+                    if (cursor != null && cursor.MoveToFirst()) {
                         var nameIndex = cursor.GetColumnIndexOrThrow(MediaStore.MediaColumns.DisplayName);
                         var name = cursor.GetString(nameIndex);
                         if (name != null)
@@ -46,7 +46,7 @@ namespace MeltaRo {
         }
 
         public static async Task WriteToUrl(byte[] bytes, Android.Net.Uri data) {
-            using (var outStream = AndroidApplication.Context.ContentResolver.OpenOutputStream(data))
+            using (var outStream = AndroidApplication.Context.ContentResolver.OpenOutputStream(data, "wt"))
                 await outStream.WriteAsync(bytes, 0, bytes.Length).ConfigureAwait(false);
         }
 
@@ -55,7 +55,7 @@ namespace MeltaRo {
                 return;
             if (data.Authority != "com.google.android.apps.docs.storage")
                 try {
-                    using (var fd_out = AndroidApplication.Context.ContentResolver.OpenAssetFileDescriptor(data, "r"))
+                    using (var fd_out = AndroidApplication.Context.ContentResolver.OpenAssetFileDescriptor(data, "wt"))
                     using (var outStream = new FileOutputStream(fd_out.FileDescriptor))
                     using (var inStream = new FileInputStream(path)) {
                         await CopyToAsync(inStream, outStream).ConfigureAwait(false);
@@ -63,7 +63,7 @@ namespace MeltaRo {
                     }
                 } catch (Java.IO.IOException) { } //Workaround if IOStreams are not supported by document provider
 
-            using (var stream = AndroidApplication.Context.ContentResolver.OpenOutputStream(data, "w"))
+            using (var stream = AndroidApplication.Context.ContentResolver.OpenOutputStream(data, "wt"))
             using (var javaStream = new BufferedOutputStream(stream))
             using (var fileInStream = new FileStream(path, FileMode.Open)) {
                 var buffer = new byte[20000000]; //20MB

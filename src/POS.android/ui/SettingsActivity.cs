@@ -396,8 +396,8 @@ namespace SubTotal
 
     public class SettingsPagerAdapter : FragmentStateAdapter
     {
-        private Fragment[] fragments = new Fragment[]
-        { new PdfSettingsFragment(), new DatabaseSettingsFragment() };
+        private Func<Fragment>[] fragments = new Func<Fragment>[]
+        { () => new PdfSettingsFragment(), () => new DatabaseSettingsFragment() };
 
         public static string[] TabTitles = new string[] { "PDF", App.GetString(Resource.String.data) };
         public static int[] TabIcons = new int[] { Resource.Drawable.file_document, Resource.Drawable.database };
@@ -412,7 +412,7 @@ namespace SubTotal
 
         public override Fragment CreateFragment(int position)
         {
-            return fragments[position];
+            return fragments[position]();
         }
     }
 }

@@ -243,6 +243,7 @@ namespace SubTotal
             Db.RunInTransaction(() =>
             {
                 Db.Execute("DELETE FROM Companies WHERE ID = ?", company.ID);
+                Db.Execute("DELETE FROM InvoiceItems WHERE InvoiceId IN (SELECT InvoiceId FROM Invoices WHERE CompanyId = ?)", company.ID);
                 Db.Execute("DELETE FROM Invoices WHERE CompanyId = ?", company.ID);
             });
             App.MyCompanies.Remove(company);

@@ -129,8 +129,8 @@ namespace SubTotal
 
                 string pdfLang = "en-US";
                 string lng = Tools.CurrentCulture.ToString();
-                if ((Helper.SupportedLanguages.FirstOrDefault(x => x == lng) ?? Helper.SupportedLanguages.FirstOrDefault(x => x.Split('-')[0] == lng.Split('-')[0])) != null)
-                    pdfLang = lng;
+                if ((Helper.SupportedLanguages.FirstOrDefault(x => x == lng) ?? Helper.SupportedLanguages.FirstOrDefault(x => x.Split('-')[0] == lng.Split('-')[0])) is string supported)
+                    pdfLang = supported;
                 CheckSetting(PdfLanguageKey, pdfLang);
 
                 CheckSetting(PdfLayoutKey, 0);

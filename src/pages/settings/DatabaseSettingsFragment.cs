@@ -121,6 +121,7 @@ namespace SubTotal
 				catch (Exception ex)
 				{
 					Tools.LogException(ex);
+					Tools.ShowToast(App.GetString(Resource.String.DbSettings_ExportDatabaseFailure) + " (" + ex.Message + ")", ToastLength.Long);
 				}
 			}));
 			shareFileLauncher = RegisterForActivityResult(new ActivityResultContracts.StartActivityForResult(), new ActivityResultCallback(result =>

@@ -166,7 +166,7 @@ namespace Android.Graphics
                 if (options != null) { options.OutWidth = image.Width; options.OutHeight = image.Height; }
                 return new Bitmap(image);
             }
-            catch (UnknownImageFormatException)
+            catch (ImageFormatException)
             {
                 return null;
             }

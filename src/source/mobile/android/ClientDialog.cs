@@ -31,7 +31,7 @@ namespace SubTotal
 			clientName.Text = invoice.BuyerName;
 			clientName.ItemClick += delegate (object s, AdapterView.ItemClickEventArgs e)
 			{
-				clientAddress.Text = clients[e.Position].Address;
+				clientAddress.Text = clients.First(x => x.Name == clientName.Adapter.GetItem(e.Position).ToString()).Address;
 			};
 
 			if (string.IsNullOrEmpty(invoice.BuyerName))
