@@ -210,12 +210,13 @@ namespace SubTotal
                     else
                     {
                         UploadResult<DriveItem> itemResponse = await chunkUploadProvider.GetUploadStatusAsync<DriveItem>().ConfigureAwait(false);
-                        break;
+                        throw new ServiceException(new Error() { Code = "generalException", Message = "Upload of " + filePath + " failed." });
                     }
                 }
             }
             catch
             {
+                throw;
             }
         }
 

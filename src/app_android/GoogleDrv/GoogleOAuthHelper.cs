@@ -226,7 +226,7 @@ namespace SubTotal {
             // Find folder if it exists or create folder
             var folderRequest = googleDriveClient.Files.List();
             folderRequest.Fields = "files(id,name,mimeType,parents)";
-            folderRequest.Q = $"name='SubTotal' and mimeType='application/vnd.google-apps.folder' and 'root' in parents";
+            folderRequest.Q = $"name='SubTotal' and mimeType='application/vnd.google-apps.folder' and trashed=false and 'root' in parents";
             var folderResults = await folderRequest.ExecuteAsync().ConfigureAwait(false);
             var folder = folderResults.Files.FirstOrDefault();
             if (folder == null) {
