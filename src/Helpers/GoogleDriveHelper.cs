@@ -28,8 +28,6 @@ using SQLite;
 using Newtonsoft.Json;
 using System.Linq.Expressions;
 using Google.Apis.Util;
-using Google.Apis.Exceptions;
-using Client_class;
 using Google.Apis.Download;
 using System.Globalization;
 
@@ -71,7 +69,7 @@ namespace SubTotal {
 
                 var initializer = new BaseClientService.Initializer {
                     HttpClientInitializer = credential,
-                    ApplicationName = Client_class.Strings.App_Name,
+                    ApplicationName = Strings.App_Name,
                     HttpClientFactory = new GoogleHttpClientFactory()
                 };
                 using (var driveClient = new Google.Apis.Drive.v3.DriveService(initializer)) {

@@ -27,14 +27,6 @@ namespace Google
     }
 }
 
-namespace Google.Apis.Exceptions
-{
-    // placeholder: src names this namespace only
-    internal static class Placeholder
-    {
-    }
-}
-
 namespace Google.Apis.Util
 {
     // placeholder: src names this namespace only

@@ -9,7 +9,7 @@ using Xamarin.Essentials;
 using Android.Views;
 using Android.Widget;
 using AndroidX.RecyclerView.Widget;
-using AndroidX.Core.Content.Resource;
+using AndroidX.Core.Content.Resources;
 using Android.Graphics.Pdf;
 using Android.Views.InputMethods;
 using AndroidX.AppCompat.Widget;

@@ -40,7 +40,7 @@ namespace AndroidX.Core.Content
     }
 }
 
-namespace AndroidX.Core.Content.Resource
+namespace AndroidX.Core.Content.Resources
 {
     public static class ResourcesCompat { }
 }

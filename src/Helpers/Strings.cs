@@ -1,4 +1,4 @@
-namespace Client_class
+namespace SubTotal
 {
     public static class InstallationFiles
     {
