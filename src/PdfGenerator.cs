@@ -10,7 +10,6 @@ using Android.Provider;
 using Android;
 using Android.Content.PM;
 using Android.Media;
-using Net = Android.Net;
 using Syncfusion.Pdf;
 using Syncfusion.Pdf.Graphics;
 using Syncfusion.Pdf.Grid;
@@ -18,11 +17,9 @@ using Syncfusion.Pdf.Parsing;
 using Syncfusion.Pdf.Interactive;
 using Syncfusion.Pdf.Tables;
 using Syncfusion.Drawing;
-using SettingsList = System.Collections.Generic.Dictionary<string, string>;
 using Android.Database;
 using MeltaRo;
 using Xamarin.Essentials;
-using SUri = System.Uri;
 using AndroidX.Core.View;
 using Google.Android.Material.Snackbar;
 using Android.Print;
@@ -119,7 +116,7 @@ namespace SubTotal
 
         private static void LogExport(string action)
         {
-            Tools.LogEvent("PDF" + (Settings.IsProVersion || Settings.TrialEndDate > DateTimeOffset.Now ? " (pro)" : ""), new SettingsList
+            Tools.LogEvent("PDF" + (Settings.IsProVersion || Settings.TrialEndDate > DateTimeOffset.Now ? " (pro)" : ""), new Dictionary<string, string>
             {
                 { "action", action },
                 { "font", Settings.PdfFont },
@@ -261,13 +258,13 @@ namespace SubTotal
 
             using var fontStream = new MemoryStream(fontBytes);
             var smallFont = new PdfTrueTypeFont(fontStream, 8, PdfFontStyle.Regular);
-            var italicSmallFont = new PdfTrueTypeFont(fontStream, 8, PdfFontStyle.Underline);
+            var underlinedSmallFont = new PdfTrueTypeFont(fontStream, 8, PdfFontStyle.Underline);
             var regularFont = new PdfTrueTypeFont(fontStream, 10, PdfFontStyle.Regular);
             var regularBoldFont = new PdfTrueTypeFont(fontStream, 10, PdfFontStyle.Bold);
             var headingFont = new PdfTrueTypeFont(fontStream, 26, PdfFontStyle.Bold);
 
             var document = new PdfDocument();
-            AddFooter1(document, smallFont, italicSmallFont, accentColorBrush);
+            AddFooter1(document, smallFont, underlinedSmallFont, accentColorBrush);
 
             var page = document.Pages.Add();
             var pageSize = page.GetClientSize();
@@ -516,13 +513,13 @@ namespace SubTotal
 
             using var fontStream = new MemoryStream(fontBytes);
             var smallFont = new PdfTrueTypeFont(fontStream, 8, PdfFontStyle.Regular);
-            var smallItalicFont = new PdfTrueTypeFont(fontStream, 8, PdfFontStyle.Bold);
+            var smallBoldFont = new PdfTrueTypeFont(fontStream, 8, PdfFontStyle.Bold);
             var regularFont = new PdfTrueTypeFont(fontStream, 10, PdfFontStyle.Regular);
             var regularBoldFont = new PdfTrueTypeFont(fontStream, 10, PdfFontStyle.Bold);
             var headingFont = new PdfTrueTypeFont(fontStream, 26, PdfFontStyle.Bold);
 
             var document = new PdfDocument();
-            AddFooter2(document, smallFont, smallItalicFont, accentColorBrush);
+            AddFooter2(document, smallFont, smallBoldFont, accentColorBrush);
             var page = document.Pages.Add();
             float width = page.GetClientSize().Width;
 
@@ -764,7 +761,7 @@ namespace SubTotal
 
             using var fontStream = new MemoryStream(fontBytes);
             var regularFont = new PdfTrueTypeFont(fontStream, 10, PdfFontStyle.Regular);
-            var italicRegularFont = new PdfTrueTypeFont(fontStream, 10, PdfFontStyle.Underline);
+            var underlinedRegularFont = new PdfTrueTypeFont(fontStream, 10, PdfFontStyle.Underline);
             var regularBoldFont = new PdfTrueTypeFont(fontStream, 10, PdfFontStyle.Bold);
             var headingFont = new PdfTrueTypeFont(fontStream, 16, PdfFontStyle.Bold);
 
@@ -776,7 +773,7 @@ namespace SubTotal
 
             // Header
             var layoutResultInvoice = InsertLogo(page, new PdfLayoutResult(page, new RectangleF(0, 20, 0, 0)));
-            var textElement = new PdfTextElement((App.MyCompany.Name + "\n" + App.MyCompany.Address).Trim().Replace("\n", ", "), italicRegularFont);
+            var textElement = new PdfTextElement((App.MyCompany.Name + "\n" + App.MyCompany.Address).Trim().Replace("\n", ", "), underlinedRegularFont);
             var layoutResultCompany = textElement.Draw(page, new PointF(0, 100));
             layoutResultInvoice = new PdfTextElement(invoice.BuyerName + "\n" + invoice.BuyerAddress, regularFont).Draw(page, new PointF(0, layoutResultCompany.Bounds.Bottom + 8));
 

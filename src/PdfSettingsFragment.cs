@@ -22,8 +22,8 @@ namespace SubTotal
     public class PdfSettingsFragment : AndroidX.Fragment.App.Fragment
     {
         //List contains all texts displayed in the comboboxes, index needs to match the PdfShown values
-        static List<string> Values = new List<string>{ App.GetString(Resource.String.none), App.GetString(Resource.String.column_header_quantity2), App.GetString(Resource.String.column_header_price) };
-        static List<string> groupings = new List<string> { "——", App.GetString(Resource.String.wizard_action_employee), App.GetString(Resource.String.wizard_action_project), App.GetString(Resource.String.project_contractor_title), App.GetString(Resource.String.company_column_faculty), App.GetString(Resource.String.column_header_pieces) };
+        static List<string> Values = new List<string>{ App.GetString(Resource.String.pdf_shown_always), App.GetString(Resource.String.pdf_shown_never), App.GetString(Resource.String.pdf_shown_when_needed) };
+        static List<string> groupings = new List<string> { "——", App.GetString(Resource.String.grouping_week), App.GetString(Resource.String.grouping_month), App.GetString(Resource.String.grouping_year), App.GetString(Resource.String.grouping_client), App.GetString(Resource.String.grouping_status) };
 
         public override View OnCreateView(LayoutInflater inflater, ViewGroup container, Bundle savedInstanceState)
         {

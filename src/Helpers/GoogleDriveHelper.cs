@@ -193,21 +193,21 @@ namespace SubTotal {
 
 
 
-        private static async Task UpdateFile (DriveService googleDriveClient, Google.Apis.Drive.v3.Data.File file, IDictionary<string, string> props, Stream encryptedMiStream, string fileName, string parentId) {
+        private static async Task UpdateFile (DriveService googleDriveClient, Google.Apis.Drive.v3.Data.File file, IDictionary<string, string> props, Stream stream, string fileName, string parentId) {
             if (file == null) {
-                var uploadStrem = new Google.Apis.Drive.v3.Data.File {
+                var fileMetadata = new Google.Apis.Drive.v3.Data.File {
                     Name = fileName,
                     Properties = props,
                     Parents = new List<string> { parentId }
                 };
 
                 // Create a new file, with metadata and stream.
-                var request = googleDriveClient.Files.Create(uploadStrem, encryptedMiStream, "application/octet-stream");
+                var request = googleDriveClient.Files.Create(fileMetadata, stream, "application/octet-stream");
                 IUploadProgress progress = await request.UploadAsync().ConfigureAwait(false);
                 if (progress.Status != UploadStatus.Completed)
                     throw progress.Exception;
             } else {
-                IUploadProgress progress = await googleDriveClient.Files.Update(new Google.Apis.Drive.v3.Data.File() { Properties = props }, file.Id, encryptedMiStream, "application/octet-stream").UploadAsync().ConfigureAwait(false);
+                IUploadProgress progress = await googleDriveClient.Files.Update(new Google.Apis.Drive.v3.Data.File() { Properties = props }, file.Id, stream, "application/octet-stream").UploadAsync().ConfigureAwait(false);
                 if (progress.Status != UploadStatus.Completed)
                     throw progress.Exception;
             }

@@ -30,12 +30,12 @@ namespace SubTotal
                 List<GroupingItem> groupings = DatabaseHelper.AllInvoices.GroupBy(x => x.GetGroupingValue(grouping)).Select(x =>
                 {
                     var invoices = x.ToList();
-                    var _g = new GroupingItem(x.Key, invoices);
+                    var groupingItem = new GroupingItem(x.Key, invoices);
                     foreach (var i in invoices)
                     {
-                        i.Grouping = _g;
+                        i.Grouping = groupingItem;
                     }
-                    return _g;
+                    return groupingItem;
                 }).ToList();
                 AllGroupings = groupings;
 

@@ -841,8 +841,8 @@ namespace MeltaRo
 		
 		public static void AddOnChangeListener<T>(this Slider slider, T listener) where T : Java.Lang.Object, IBaseOnChangeListener
 		{
-			var slider1 = Java.Lang.Class.ForName("com.google.android.material.slider.BaseSlider");
-			var method = slider1.GetDeclaredMethods().FirstOrDefault(x => x.Name == "addOnChangeListener");
+			var baseSliderClass = Java.Lang.Class.ForName("com.google.android.material.slider.BaseSlider");
+			var method = baseSliderClass.GetDeclaredMethods().FirstOrDefault(x => x.Name == "addOnChangeListener");
 			method?.Invoke(slider, listener);
 		}
 	}

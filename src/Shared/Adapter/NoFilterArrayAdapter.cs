@@ -11,13 +11,13 @@ namespace MeltaRo
 
         public NoFilterArrayAdapter(Context context, int textViewResourceId, IList<T> items) : base(context, textViewResourceId, items)
         {
-            this.filter = new KNoFilter(items);
+            this.filter = new NoFilter(items);
         }
 
-        private class KNoFilter : Filter
+        private class NoFilter : Filter
         {
             IList<T> items;
-            public KNoFilter(IList<T> items)
+            public NoFilter(IList<T> items)
             {
                 this.items = items;
             }
