@@ -127,7 +127,7 @@ namespace SubTotal
         {
             foreach (var state in invoice.GetAvailableMarkAsStates())
             {
-                subMenu.Add(1, (int) state, 0, App.GetString($"InvoiceState_{state}")).SetIcon(Helper.ImageForInvoiceState((InvoiceState) state));
+                subMenu.Add(1, (int) state, 0, App.GetString($"InvoiceState_{state}")).SetIcon(Helper.ImageForInvoiceState(state));
             }
         }
 
@@ -321,12 +321,12 @@ namespace SubTotal
 
         public static void ResetPdfShown()
         {
-            Settings.PdfShown_LineItemNo = 2;
-            Settings.PdfShown_Description = 0;
-            Settings.PdfShown_Quantity = 2;
-            Settings.PdfShown_UnitPrice = 0;
-            Settings.PdfShown_Tax = 2;
-            Settings.PdfShown_LineTotal = 0;
+            Settings.PdfShown_LineItemNo = (int) ItemAvailability.OptionalOrMultiple;
+            Settings.PdfShown_Description = (int) ItemAvailability.Always;
+            Settings.PdfShown_Quantity = (int) ItemAvailability.OptionalOrMultiple;
+            Settings.PdfShown_UnitPrice = (int) ItemAvailability.Always;
+            Settings.PdfShown_Tax = (int) ItemAvailability.OptionalOrMultiple;
+            Settings.PdfShown_LineTotal = (int) ItemAvailability.Always;
         }
     }
 }

@@ -143,7 +143,7 @@ namespace SubTotal
 
             float realImageSize = Math.Max(options.OutHeight, options.OutWidth);
 
-            double ratio = realImageSize / 700d;
+            double ratio = realImageSize / Helper.LogoMaxLongestEdge;
 
             if (ratio <= 1)
             {

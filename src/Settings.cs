@@ -112,7 +112,7 @@ namespace SubTotal
                 CheckSetting(TrialEndDateKey, DateTimeOffset.Now.AddDays(7));
                 CheckSetting(ProVersionKey, false);
                 CheckSetting(SyncModeKey, 0);
-                CheckSetting(ListGroupingKey, 0);
+                CheckSetting(ListGroupingKey, (int)ListGrouping.NoGrouping);
                 CheckSetting(ActiveCompanyIndexKey, 0);
                 CheckSetting(SyncedDatabaseTimestampOneDriveKey, DateTimeOffset.MinValue.AddYears(1));
                 CheckSetting(SyncedDatabaseTimestampGoogleDriveKey, DateTimeOffset.MinValue.AddYears(1));
@@ -140,14 +140,13 @@ namespace SubTotal
                 CheckSetting(ColumnHeader_UnitPriceKey, App.GetLocalizedString("UnitPrice"));
                 CheckSetting(ColumnHeader_TaxKey, App.GetLocalizedString("VAT"));
                 CheckSetting(ColumnHeader_LineTotalKey, App.GetLocalizedString("Amount"));
-                CheckSetting(PdfShown_LineItemNoKey, 2);
-                CheckSetting(PdfShown_DescriptionKey, 0);
-                CheckSetting(PdfShown_QuantityKey, 2);
-                CheckSetting(PdfShown_UnitPriceKey, 0);
-                CheckSetting(PdfShown_TaxKey, 2);
-                CheckSetting(PdfShown_LineTotalKey, 0);
+                CheckSetting(PdfShown_LineItemNoKey, (int)ItemAvailability.OptionalOrMultiple);
+                CheckSetting(PdfShown_DescriptionKey, (int)ItemAvailability.Always);
+                CheckSetting(PdfShown_QuantityKey, (int)ItemAvailability.OptionalOrMultiple);
+                CheckSetting(PdfShown_UnitPriceKey, (int)ItemAvailability.Always);
+                CheckSetting(PdfShown_TaxKey, (int)ItemAvailability.OptionalOrMultiple);
+                CheckSetting(PdfShown_LineTotalKey, (int)ItemAvailability.Always);
                 CheckSetting(PdfFontKey, "Roboto");
-                CheckSetting(PdfLayoutKey, 0);
 
                 CheckSetting("pref_sync_mode", ((int)SyncMode).ToString());
 

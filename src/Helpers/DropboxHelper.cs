@@ -32,9 +32,9 @@ namespace SubTotal
             "files.content.write"
         };
 
-        private static string FileName = string.Format("/data_v{0}.st", 1);
+        private static string FileName = string.Format("/data_v{0}.st", SyncManager.Version);
 
-        private static string BackupFileName => string.Format("/backup_{0:yyyy-MM-dd}_v{1}.st", DateTime.Today, 1);
+        private static string BackupFileName => string.Format("/backup_{0:yyyy-MM-dd}_v{1}.st", DateTime.Today, SyncManager.Version);
 #endregion
 
 #region Sync
@@ -74,7 +74,7 @@ namespace SubTotal
                         {
                             if (error == "access_denied")
                             {
-                                throw new OperationCanceledException("UserCancel");
+                                throw new OperationCanceledException(MeltaRo.Tools.SYNC_USER_CANCEL_CODE);
                             }
                             else
                             {
@@ -89,7 +89,7 @@ namespace SubTotal
                 }
                 catch (TaskCanceledException)
                 {
-                    throw new OperationCanceledException("UserCancel");
+                    throw new OperationCanceledException(MeltaRo.Tools.SYNC_USER_CANCEL_CODE);
                 }
             }
 
@@ -202,7 +202,7 @@ namespace SubTotal
             }
             catch (Exception ex)
             {
-                if (ex.Message == "UserCancel")
+                if (ex.Message == MeltaRo.Tools.SYNC_USER_CANCEL_CODE)
                 {
                     Settings.SyncMode = SyncMode.Disabled;
                     return SyncResult.Failed;

@@ -31,7 +31,7 @@ namespace SubTotal
 
         public async Task<AuthorizationCodeResponseUrl> ReceiveCodeAsync (AuthorizationCodeRequestUrl url, CancellationToken taskCancellationToken) {
             if (uihost == null) {
-                throw new Exception("no ui for auth");
+                throw new Exception(Tools.SYNC_NO_UI_CODE);
             }
             try {
                 var authResult = new WebAuthenticatorResult(await MainThread.InvokeOnMainThreadAsync(() => MeltaRo.UnifiedAuth.AuthenticateAsync(url.Build(), RedirectUri)).ConfigureAwait(false));
@@ -41,12 +41,12 @@ namespace SubTotal
                 } else {
                     string error = authResult.Get("error");
                     if (error != null) {
-                        if (error == "access_denied") throw new OperationCanceledException("UserCancel");
+                        if (error == "access_denied") throw new OperationCanceledException(Tools.SYNC_USER_CANCEL_CODE);
                         else throw new Exception(authResult.Get("error_description") ?? error);
                     }
                 }
             } catch (TaskCanceledException) {
-                throw new OperationCanceledException("UserCancel");
+                throw new OperationCanceledException(Tools.SYNC_USER_CANCEL_CODE);
             }
 
             throw new Exception("...");

@@ -161,10 +161,10 @@ namespace SubTotal {
                     return SyncResult.NoData;
                 }
             } catch (Exception ex) {
-                if (ex.Message == "no ui for auth") {
+                if (ex.Message == Tools.SYNC_NO_UI_CODE) {
                     // Program started from alarm service without internet
                     return SyncResult.Failed;
-                } else if (ex.Message == "UserCancel") {
+                } else if (ex.Message == Tools.SYNC_USER_CANCEL_CODE) {
                     Settings.SyncMode = SyncMode.Disabled;
                     return SyncResult.Failed;
                 } else if (ex is SQLiteException sqlEx && sqlEx.Result == SQLite3.Result.SchemaChngd) {

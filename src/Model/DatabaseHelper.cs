@@ -35,7 +35,7 @@ namespace SubTotal
                         {
                             Name = App.GetString("MyCompany")
                         });
-                        _db.Execute($"PRAGMA user_version = {dbVersion = 2}");
+                        _db.Execute($"PRAGMA user_version = {dbVersion = DB_MIGRATION_VERSION}");
                     }
                     MigrateDb(_db, dbVersion);
                 }
@@ -53,7 +53,7 @@ namespace SubTotal
             if (dbVersion == 1)
             {
                 db.Execute("ALTER TABLE Invoices ADD COLUMN CompanyId INTEGER NOT NULL DEFAULT 1");
-                db.Execute($"PRAGMA user_version = {dbVersion = 2}");
+                db.Execute($"PRAGMA user_version = {dbVersion = DB_MIGRATION_VERSION}");
             }
         }
 

@@ -19,8 +19,8 @@ namespace SubTotal
         private const string BaseUrl = "https://api.apple-cloudkit.com/database/1/iCloud.zenvafen.grandtotal/production/private/";
         private const string TokenKey = "iCloud";
         private const string RecordType = "SyncFile";
-        private static string RecordName = string.Format("data_v{0}", 1);
-        private static string BackupRecordName => string.Format("backup_{0:yyyy-MM-dd}_v{1}", DateTime.Today, 1);
+        private static string RecordName = string.Format("data_v{0}", SyncManager.Version);
+        private static string BackupRecordName => string.Format("backup_{0:yyyy-MM-dd}_v{1}", DateTime.Today, SyncManager.Version);
         private static readonly JsonSerializerSettings JsonSettings = new JsonSerializerSettings() { NullValueHandling = NullValueHandling.Ignore };
 
         public static async Task<SyncResult> Sync(SyncFeedbackHost feedbackHost, SyncAction syncAction = SyncAction.None, bool merge = false, ICloudSyncStatus syncStatus = null)

@@ -275,7 +275,7 @@ namespace SubTotal
         public override void UpdateValues()
         {
             var invoice = _entry as Invoice;
-            parentView.SetCardBackgroundColor(parentView.Context.Resources.GetColor(Settings.ListGrouping == 0 ? Resource.Color.invoice_background : Resource.Color.subpart_background, parentView.Context.Theme));
+            parentView.SetCardBackgroundColor(parentView.Context.Resources.GetColor(Settings.ListGrouping == ListGrouping.NoGrouping ? Resource.Color.invoice_background : Resource.Color.subpart_background, parentView.Context.Theme));
             buyerName.Text = invoice.BuyerName;
             invoiceNo.Text = "#" + invoice.InvoiceNo;
             invoiceDate.Text = " | " + invoice.InvoiceDateString;

@@ -22,11 +22,11 @@ namespace MeltaRo {
             var title = Arguments.GetInt("title", -1);
             var icon = Arguments.GetInt("icon", -1);
             var margin = (int)TypedValue.ApplyDimension(Dip, 20, Resources.DisplayMetrics);
-            var root = new LinearLayout(Context) { Orientation = Orientation.Horizontal, LayoutParameters = new ViewGroup.LayoutParams(-1, -2) };
+            var root = new LinearLayout(Context) { Orientation = Orientation.Horizontal, LayoutParameters = new ViewGroup.LayoutParams(ViewGroup.LayoutParams.MatchParent, ViewGroup.LayoutParams.WrapContent) };
             root.SetPadding(margin, margin, margin, margin);
 
-            root.AddView(new ProgressBar(Context) { LayoutParameters = new LinearLayout.LayoutParams(0, -2, 1) });
-            root.AddView(new TextView(Context) { Id = Android.Resource.Id.Text2, Text = Arguments.GetString("message", string.Empty), Gravity = GravityFlags.Left | GravityFlags.CenterVertical, LayoutParameters = new LinearLayout.LayoutParams(0, -1, 4) { LeftMargin = margin/5 }});
+            root.AddView(new ProgressBar(Context) { LayoutParameters = new LinearLayout.LayoutParams(0, ViewGroup.LayoutParams.WrapContent, 1) });
+            root.AddView(new TextView(Context) { Id = Android.Resource.Id.Text2, Text = Arguments.GetString("message", string.Empty), Gravity = GravityFlags.Left | GravityFlags.CenterVertical, LayoutParameters = new LinearLayout.LayoutParams(0, ViewGroup.LayoutParams.MatchParent, 4) { LeftMargin = margin/5 }});
             Cancelable = false;
             var progressDialog = new MaterialAlertDialogBuilder(Activity).SetView(root).Create();
             if (title != -1)
