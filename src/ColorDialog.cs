@@ -93,11 +93,11 @@ namespace SubTotal
 			}
 			if (allowColorWheel)
 			{
-				builder = builder.SetPositiveButton(Resource.String.select_custom_color, (EventHandler<DialogClickEventArgs>)delegate
+				builder = builder.SetPositiveButton(Resource.String.select_custom_color, delegate
 				{
 					var dialog = ColorWheelDialog.NewInstance(selectedColorValue, titleId);
 					dialog.SetOnColorSelectedListener(colorSelectedListener);
-					MeltaRo.Tools.ShowAllowStateLoss(dialog, (((Context as FragmentActivity)).SupportFragmentManager), "cholorWheelPicker");
+					MeltaRo.Tools.ShowAllowStateLoss(dialog, (Context as FragmentActivity).SupportFragmentManager, "cholorWheelPicker");
 				});
 			}
 			return builder.Create();

@@ -11,6 +11,7 @@ using APAndroid.ColorWheelLib;
 using APAndroid.ColorWheelLib.GradientSeekBars;
 using Google.Android.Material.Dialog;
 using MeltaRo;
+using Xamarin.Essentials;
 
 namespace SubTotal
 {
@@ -88,12 +89,12 @@ namespace SubTotal
 			});
 
 			return new MaterialAlertDialogBuilder(Activity).SetBackgroundInsetTop(0).SetBackgroundInsetBottom(0).SetTitle(titleId).SetView(view)
-				.SetNegativeButton(Resource.String.cancel, (EventHandler<DialogClickEventArgs>)delegate
+				.SetNegativeButton(Resource.String.cancel, delegate
 				{
 				})
 				.SetPositiveButton(Resource.String.ok, (o, e) =>
 				{
-					string newHex = Tools.ToHex(Xamarin.Essentials.ColorExtensions.ToSystemColor(new Android.Graphics.Color(seekBar.Argb)), true);
+					string newHex = Tools.ToHex(new Android.Graphics.Color(seekBar.Argb).ToSystemColor(), true);
 					colorSelectedListener?.OnColorSelected(newHex);
 				}).Create();
 		}

@@ -70,15 +70,15 @@ namespace SubTotal
 			// Setup the import button.
 			pickFileLauncher = RegisterForActivityResult(new ActivityResultContracts.StartActivityForResult(), new ActivityResultCallback(async result => {
 				// If the result isn't good
-				if ((int)result.ResultCode != (int)Result.Ok)
+				if (result.ResultCode != (int)Result.Ok)
 					return;
 
 				try
 				{
 					// Get the bytes of the database file from the chosen file uri.
-					using MemoryStream src = new MemoryStream(await IOUtil.ReadPickedFile(result.Data.Data, -1L));
+					using MemoryStream src = new MemoryStream(await IOUtil.ReadPickedFile(result.Data.Data));
 					// Set it as the current database.
-					DatabaseHelper.ApplyNewDatabase(src, false);
+					DatabaseHelper.ApplyNewDatabase(src);
 					// Let the user know.
 					Tools.ShowToast(Resource.String.DbSettings_ImportDatabaseSuccess, ToastLength.Short);
 					App.Restart();
@@ -109,7 +109,7 @@ namespace SubTotal
 			// Setup the export button.
 			createFileLauncher = RegisterForActivityResult(new ActivityResultContracts.StartActivityForResult(), new ActivityResultCallback(async result => {
 				// If the result isn't good
-				if ((int)result.ResultCode != (int)Result.Ok)
+				if (result.ResultCode != (int)Result.Ok)
 					return;
 
 				try
@@ -127,7 +127,7 @@ namespace SubTotal
 			shareFileLauncher = RegisterForActivityResult(new ActivityResultContracts.StartActivityForResult(), new ActivityResultCallback(result =>
 			{
 				// If the result isn't good
-				if ((int)result.ResultCode != (int)Result.Ok)
+				if (result.ResultCode != (int)Result.Ok)
 					return;
 
 				Tools.ShowToast(Resource.String.DbSettings_ExportDatabaseSuccess, ToastLength.Short);
@@ -200,7 +200,7 @@ namespace SubTotal
 			{
 				await SyncManager.ClearCachedAuthTokenAsync();
 				Tools.ShowToast(Resource.String.DbSettings_ResetedLogin, ToastLength.Short);
-				syncPref.SetValueIndex(0);
+				syncPref.SetValueIndex((int)SyncMode.Disabled);
 				TrySetCloudUser();
 			};
 

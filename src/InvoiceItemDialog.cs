@@ -116,7 +116,7 @@ namespace SubTotal
 		private void OnItemChanged()
 		{
 			totalPrice.Text = invoiceItem.TotalString;
-			invoiceItem.NotifyChanged("");
+			invoiceItem.NotifyChanged();
 		}
 	}
 }

@@ -130,14 +130,11 @@ namespace SubTotal
 
         internal static async void OnCreateFileResult(AndroidX.Activity.Result.ActivityResult result)
         {
-            int resultCode = result.ResultCode;
-            Intent data = result.Data;
-            if (resultCode != (int)Result.Ok)
+            if (result.ResultCode != (int)Result.Ok)
             {
                 return;
             }
-            Android.Net.Uri uri = data.Data;
-            await IOUtil.WriteToUrl(App.ExportPath, uri);
+            await IOUtil.WriteToUrl(App.ExportPath, result.Data.Data);
             Tools.ShowToast(Resource.String.fileSaved, ToastLength.Short);
         }
     }

@@ -137,7 +137,7 @@ namespace SubTotal
             }
             catch (Exception ex)
             {
-                if ((ex as MsalException)?.ErrorCode == "authentication_canceled" || (ex as MsalException)?.ErrorCode == "access_denied" || ex.Message == "UserCancel")
+                if ((ex as MsalException)?.ErrorCode == "authentication_canceled" || (ex as MsalException)?.ErrorCode == "access_denied" || ex.Message == Tools.SYNC_USER_CANCEL_CODE)
                 {
                     Settings.SyncMode = SyncMode.Disabled;
                     return SyncResult.Failed;
@@ -209,7 +209,7 @@ namespace SubTotal
                     }
                     else
                     {
-                        UploadResult<DriveItem> itemResponse = await chunkUploadProvider.GetUploadStatusAsync<DriveItem>().ConfigureAwait(false);
+                        await chunkUploadProvider.GetUploadStatusAsync<DriveItem>().ConfigureAwait(false);
                         throw new ServiceException(new Error() { Code = "generalException", Message = "Upload of " + filePath + " failed." });
                     }
                 }

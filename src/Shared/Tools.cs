@@ -330,7 +330,7 @@ namespace MeltaRo
                 return true;
             }
 
-            if (e.InnerException is ObjectDisposedException != false)
+            if (e.InnerException is ObjectDisposedException)
             {
                 return true;
             }
@@ -493,7 +493,7 @@ namespace MeltaRo
 
         public static void ConfigurePicker(this AutoCompleteTextView pickerBtn)
         {
-            ((pickerBtn.Parent.Parent as Google.Android.Material.TextField.TextInputLayout)!).EndIconVisible = false;
+            (pickerBtn.Parent.Parent as Google.Android.Material.TextField.TextInputLayout).EndIconVisible = false;
             pickerBtn.Touch += (s, e) =>
             {
                 if (!pickerBtn.HasFocus && e.Event.Action == MotionEventActions.Up)

@@ -39,7 +39,7 @@ namespace SubTotal
 
         public static async Task<SyncAction> ShowUploadWarning(SyncFeedbackHost feedbackHost)
         {
-            switch (await AwaitableDialog.ShowAsync((FragmentActivity)feedbackHost.UI, Resource.Drawable.ic_info, App.GetString(Resource.String.WarningConflictUploadTitle), Resource.String.WarningConflictUploadLocal, Resource.String.WarningConflictDownloadLocal, Resource.String.btn_close).ConfigureAwait(false))
+            switch (await AwaitableDialog.ShowAsync(feedbackHost.UI, Resource.Drawable.ic_info, App.GetString(Resource.String.WarningConflictUploadTitle), Resource.String.WarningConflictUploadLocal, Resource.String.WarningConflictDownloadLocal, Resource.String.btn_close).ConfigureAwait(false))
             {
                 case DialogResult.Negative: return SyncAction.None;
                 case DialogResult.Positive: return SyncAction.Download;
@@ -49,7 +49,7 @@ namespace SubTotal
 
         public static async Task<SyncAction> ShowDownloadWarning(SyncFeedbackHost feedbackHost)
         {
-            switch (await AwaitableDialog.ShowAsync((FragmentActivity)feedbackHost.UI, Resource.Drawable.ic_info, App.GetString(Resource.String.WarningConflictDownloadTitle), Resource.String.WarningConflictDownloadLocal, Resource.String.WarningConflictUploadLocal, Resource.String.btn_close).ConfigureAwait(false))
+            switch (await AwaitableDialog.ShowAsync(feedbackHost.UI, Resource.Drawable.ic_info, App.GetString(Resource.String.WarningConflictDownloadTitle), Resource.String.WarningConflictDownloadLocal, Resource.String.WarningConflictUploadLocal, Resource.String.btn_close).ConfigureAwait(false))
             {
                 case DialogResult.Negative: return SyncAction.Download;
                 case DialogResult.Positive: return SyncAction.None;
@@ -59,12 +59,12 @@ namespace SubTotal
 
         public static void ShowSyncErrorPopup(SyncFeedbackHost feedbackHost, string body, bool sendToUpdatePage = false)
         {
-            if ((((Android.App.Activity)feedbackHost.UI)?.IsFinishing ?? true) || (((Android.App.Activity)feedbackHost.UI)?.IsDestroyed ?? true))
+            if ((feedbackHost.UI?.IsFinishing ?? true) || (feedbackHost.UI?.IsDestroyed ?? true))
                 feedbackHost.UI = Xamarin.Essentials.Platform.CurrentActivity as FragmentActivity;
-            if (!sendToUpdatePage && !feedbackHost.Verbose || (((Android.App.Activity)feedbackHost.UI)?.IsFinishing ?? true) || (((Android.App.Activity)feedbackHost.UI)?.IsDestroyed ?? true))
+            if (!sendToUpdatePage && !feedbackHost.Verbose || (feedbackHost.UI?.IsFinishing ?? true) || (feedbackHost.UI?.IsDestroyed ?? true))
                 return;
 
-            new MaterialAlertDialogBuilder((Android.Content.Context)feedbackHost.UI)
+            new MaterialAlertDialogBuilder(feedbackHost.UI)
                 .SetTitle(Resource.String.ban_title)
                 .SetMessage(body)
                 .SetPositiveButton(Resource.String.btn_update, delegate
@@ -77,13 +77,13 @@ namespace SubTotal
 
         public static void SendMailDialog(SyncFeedbackHost feedbackHost, Exception e)
         {
-            if ((((Android.App.Activity)feedbackHost.UI)?.IsFinishing ?? true) || (((Android.App.Activity)feedbackHost.UI)?.IsDestroyed ?? true))
+            if ((feedbackHost.UI?.IsFinishing ?? true) || (feedbackHost.UI?.IsDestroyed ?? true))
                 feedbackHost.UI = Xamarin.Essentials.Platform.CurrentActivity as FragmentActivity;
 
-            if (!feedbackHost.Verbose || (((Android.App.Activity)feedbackHost.UI)?.IsFinishing ?? true) || (((Android.App.Activity)feedbackHost.UI)?.IsDestroyed ?? true))
+            if (!feedbackHost.Verbose || (feedbackHost.UI?.IsFinishing ?? true) || (feedbackHost.UI?.IsDestroyed ?? true))
                 return;
 
-            new MaterialAlertDialogBuilder((Android.Content.Context)feedbackHost.UI)
+            new MaterialAlertDialogBuilder(feedbackHost.UI)
                 .SetTitle(Resource.String.ban_title)
                 .SetMessage(Resource.String.SyncErrorUnknownBody)
                 .SetNegativeButton(Resource.String.btn_close, delegate { })

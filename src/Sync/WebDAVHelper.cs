@@ -16,11 +16,11 @@ namespace SubTotal
 {
 	public static class WebDAVHelper
 	{
-		private static String FileName = String.Format("SubTotal/data_v{0}.st", 1);
+		private static String FileName = String.Format("SubTotal/data_v{0}.st", SyncManager.Version);
 	
 		private static String BackupFileName
 		{
-			get { return String.Format("SubTotal/backup_{0:yyyy-MM-dd}_v{1}.st", DateTime.Today, 1); }
+			get { return String.Format("SubTotal/backup_{0:yyyy-MM-dd}_v{1}.st", DateTime.Today, SyncManager.Version); }
 		}
 	
 		public class WebDavSyncStatus : SyncStatus
@@ -132,7 +132,7 @@ namespace SubTotal
 			
 						//Convert timestamp back to utc, we wan´t to store utc even if the library handles non-utc servertime (Mono -.-)
 						String utcTimestamp = (syncStatus.DbLastWriteTime - syncStatus.TimeDiff).ToUniversalTime().ToString(ModifieDateTimeFormat, CultureInfo.InvariantCulture);
-						WebDavResponse proppatchResponse = await client.Proppatch(FileName, new ProppatchParameters()
+						ProppatchResponse proppatchResponse = await client.Proppatch(FileName, new ProppatchParameters()
 						{
 							Namespaces = new List<NamespaceAttr>() { new NamespaceAttr("st", "ST:") },
 							PropertiesToSet = new Dictionary<XName, string>()
@@ -143,7 +143,7 @@ namespace SubTotal
 						CheckResponse(proppatchResponse);
 						
 						//If custom property does not exist (e.g first upload for this client), we need to update our local file timestamps to match remote file
-						if (((ProppatchResponse)proppatchResponse).PropertyStatuses.Count == 0)
+						if (proppatchResponse.PropertyStatuses.Count == 0)
 						{
 							WebDavResource remoteFile = await GetRemoteFile(client);
 							if (remoteFile?.LastModifiedDate != null)
@@ -163,8 +163,7 @@ namespace SubTotal
 				{
 					merge |= !merge && (Settings.SyncedTimestamp_WebDav - syncStatus.DbLastWriteTime).Duration() > TimeSpan.FromSeconds(2);
 			
-					WebDavStreamResponse downloadResponse = await client.GetRawFile(FileName);
-					using (WebDavStreamResponse response = downloadResponse)
+					using (WebDavStreamResponse response = await client.GetRawFile(FileName))
 					{
 						CheckResponse(response);
 				
